@@ -29,8 +29,9 @@ namespace Caltafen
 
             // Uses the configured encoding when set, otherwise UTF-8.
             doc.LoadFile(fileToLoad, Program.settings.Encoding ?? Encoding.UTF8);
-            // The loaded root is appended to this element's children, so the included file's
-            // statements run as part of the include element's body.
+            // The loaded root replaces what an earlier run of this include loaded, so the included
+            // file's statements run once as the include element's body.
+            element.Childs.Clear();
             element.Childs.Add(doc.Root);
         }
 
@@ -419,7 +420,7 @@ namespace Caltafen
         public static void sentence_MEMBER(Element element, ContextBlock context)
         {
             if (!element.Attributes.ContainsKey("member")) throw new Exception("Se esperaba el nombre del miembro");
-            if (context.RecordDefinitions.Peek() == null)
+            if (context.RecordDefinitions.Count < 1)
                 throw new Exception("Una sentencia 'member' debe estar dentro del cuerpo de una declaración 'new' o 'using'");
             string member = element.Attributes["member"].Trim();
 
@@ -448,7 +449,7 @@ namespace Caltafen
         public static void sentence_NEW_MEMBER(Element element, ContextBlock context)
         {
             if (!element.Attributes.ContainsKey("member")) throw new Exception("Se esperaba el nombre del miembro");
-            if (context.RecordDefinitions.Peek() == null)
+            if (context.RecordDefinitions.Count < 1)
                 throw new Exception("Una sentencia 'member' debe estar dentro del cuerpo de una declaración 'new' o 'using'");
             string member = element.Attributes["member"].Trim();
 
@@ -709,7 +710,7 @@ namespace Caltafen
 
             if (!element.Attributes.ContainsKey("object"))
             {
-                if (context.RecordDefinitions.Peek() == null) throw new Exception("La expresión debe estar dentro del cuerpo de una defición 'new', 'using', 'member' o 'new member'");
+                if (context.RecordDefinitions.Count < 1) throw new Exception("La expresión debe estar dentro del cuerpo de una defición 'new', 'using', 'member' o 'new member'");
                 obj = context.RecordDefinitions.Peek();
             }
             else
@@ -786,7 +787,7 @@ namespace Caltafen
 
             if (!element.Attributes.ContainsKey("object"))
             {
-                if (context.RecordDefinitions.Peek() == null) throw new Exception("La expresión debe estar dentro del cuerpo de una defición 'new', 'using', 'member' o 'new member'");
+                if (context.RecordDefinitions.Count < 1) throw new Exception("La expresión debe estar dentro del cuerpo de una defición 'new', 'using', 'member' o 'new member'");
                 obj = context.RecordDefinitions.Peek();
             } else
             {

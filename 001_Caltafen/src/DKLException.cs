@@ -52,7 +52,7 @@ namespace Caltafen
         {
             Init();
         }
-        public DKLException(int errorCode, int position, bool fatal, string message, Exception innerEx) : base(message, innerEx)
+        public DKLException(int errorCode, int position, bool fatal, string message, Exception innerEx = null) : base(message, innerEx)
         {
             Init();
             Position = position;

@@ -303,10 +303,8 @@ namespace Caltafen
                     if (parametros[0] is string)
                     {
                         objType = context.GetType(parametros[0].ToString());
-                        // The upper bound is Count - 1, so the final parameter is never added as a
-                        // constructor argument. For example, ("T", a, b) passes only a. The
-                        // assembly branch below goes up to Count instead.
-                        for (int i = 1; i < parametros.Count - 1; i++)
+                        // Every parameter after the type name is a constructor argument.
+                        for (int i = 1; i < parametros.Count; i++)
                         {
                             argumentos.Add(parametros[i]);
                         }

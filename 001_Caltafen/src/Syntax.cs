@@ -136,13 +136,13 @@ namespace Caltafen
         }
         /// <summary>
         /// Resolves f first beside the current file, then in each search directory in set order.
-        /// Forward slashes are turned into backslashes before the directory search.
+        /// Slashes are turned into the platform's separator before the directory search.
         /// </summary>
         private string relative(string f)
         {
             if (File.Exists(Path.Combine(Path.GetDirectoryName(FileName), f)))
                 return Path.Combine(Path.GetDirectoryName(FileName), f);
-            f=f.Replace('/', '\\');
+            f=f.Replace('/', Path.DirectorySeparatorChar);
             if (_directorios != null)
             {
                 foreach (string p in _directorios)

@@ -107,7 +107,7 @@ namespace Caltafen
                                 }
                             case "dkli-default":
                                 {
-                                    if (context.SwitchValueStack.Peek() == null)
+                                    if (context.SwitchValueStack.Count < 1)
                                         throw new Exception("La sentencia 'default' debe estar dentro de un bloque 'switch'");
                                     // Default runs only if no earlier case matched. The flag is
                                     // set by a matching case, so default must follow the cases to
@@ -120,7 +120,7 @@ namespace Caltafen
                                 {
                                     if (element.Attributes.ContainsKey("expression") == false)
                                         throw new Exception("Se esperaba una expresión en la sentencia 'case'");
-                                    if (context.SwitchValueStack.Peek() != null)
+                                    if (context.SwitchValueStack.Count > 0)
                                     {
                                         DataItem caseValue = context.Eval(element.Attributes["expression"]);
                                         if (caseValue.IsError)
