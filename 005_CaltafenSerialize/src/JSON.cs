@@ -1,5 +1,4 @@
 using Caltafen;
-using Caltafen.Parse;
 
 namespace Caltafen.Serialize
 {

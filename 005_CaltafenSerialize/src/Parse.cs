@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using Caltafen;
-using Caltafen.Parse;
 using System.Xml;
 
 namespace Caltafen.Serialize
@@ -115,7 +114,7 @@ namespace Caltafen.Serialize
                     // dropped from the nodes list.
                     switch (child.Type)
                     {
-                        case childTypes.Element:
+                        case childTypes.Node:
                             childs.Add(dklElement(tags, (Element)child));
                             break;
                         case childTypes.Text:

@@ -77,9 +77,13 @@ namespace CaltafenFastCGI
             if (!configs.ContainsKey("caltafen_args")) configs["caltafen_args"] = "-ninja";
 
             // Always true, since a default was just set; the string is split on single spaces into
-            // Caltafen arguments.
+            // Caltafen arguments, after the controller, which LoadArguments takes as the source file.
             if (configs.ContainsKey("caltafen_args"))
-                Caltafen.Program.settings = Caltafen.Settings.LoadArguments((configs["caltafen_args"] ?? "").ToString().Split(' '));
+            {
+                List<string> caltafen_args = new List<string> { configs["controller"].ToString() };
+                caltafen_args.AddRange((configs["caltafen_args"] ?? "").ToString().Split(' '));
+                Caltafen.Program.settings = Caltafen.Settings.LoadArguments(caltafen_args.ToArray());
+            }
 
             //http server
             Client client = new Client();

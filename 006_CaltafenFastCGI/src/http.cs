@@ -33,10 +33,10 @@ namespace CaltafenFastCGI
                 {
                     try
                     {
-                        string[] pair = field.Split('=');
-                        // Splits on every '=', so anything after a second '=' in a value is
-                        // dropped; a field with no '=' throws and is skipped. A repeated key keeps
-                        // the last value.
+                        string[] pair = field.Split('=', 2);
+                        // Splits on the first '=' only, so a value holding '=' stays whole; a
+                        // field with no '=' throws and is skipped. A repeated key keeps the last
+                        // value.
                         Get[HttpUtility.UrlDecode(pair[0])] = HttpUtility.UrlDecode(pair[1]);
                     }
                     catch { }

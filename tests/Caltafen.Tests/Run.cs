@@ -26,6 +26,7 @@ namespace Caltafen.Tests
         }
 
         public static string Caltafen => Exe("001_Caltafen", "Caltafen");
+        public static string Dkl => Exe("007_dkl", "dkl");
 
         public static string Folder()
         {
@@ -57,6 +58,19 @@ namespace Caltafen.Tests
         public static string Script(string body, params string[] args)
         {
             return ScriptWithInput(null, body, args);
+        }
+
+        /// <summary>
+        /// Writes the script with the language header and runs it with dkl.
+        /// </summary>
+        public static string DklScript(string body, params string[] args)
+        {
+            var folder = Folder();
+            File.WriteAllText(Path.Combine(folder, "prog.dkl"), Header + body);
+            var all = new string[args.Length + 1];
+            all[0] = "prog.dkl";
+            args.CopyTo(all, 1);
+            return Program(Dkl, folder, null, all);
         }
 
         public static string ScriptWithInput(string input, string body, params string[] args)
@@ -112,6 +126,8 @@ namespace Caltafen.Tests
 #pattern set ""set '@key' = '&expression'""
 #def get(var, object, key) ""dkli-get-record-value""
 #pattern get ""get '$var' = '$object' '@key'""
+#def member(member) ""dkli-record-member""
+#pattern member ""member '@member'""
 #def text(var) ""dkli-text""
 #pattern text ""text '$var'""
 #def include(file) ""dkli-include""

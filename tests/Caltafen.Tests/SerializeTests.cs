@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using Caltafen.Serialize;
+using Xunit;
+
+namespace Caltafen.Tests
+{
+    /// <summary>
+    /// Rules of CaltafenSerialize: JSON parsing shapes, the tags map and building XML.
+    /// </summary>
+    public class SerializeTests
+    {
+        static Dictionary<string, object> Tags() => new Dictionary<string, object>
+        {
+            { "name", "n" }, { "attributes", "a" }, { "nodes", "c" }, { "meta", "m" }, { "type", "t" }, { "data", "d" }
+        };
+
+        [Fact]
+        public void From_NestedObjectsArraysAndScalars()
+        {
+            var o = (IDictionary<string, object>)JSON.From("{\"a\":{\"b\":[1,2.5,\"x\",true,null]},\"n\":-3}");
+            var list = (IList<object>)((IDictionary<string, object>)o["a"])["b"];
+            Assert.Equal(new object[] { 1m, 2.5m, "x", true, null }, list);
+            Assert.Equal(-3m, o["n"]);
+            Assert.Equal("{\"k\":[1,\"v\"]}", JSON.To(new Dictionary<string, object> { { "k", new List<object> { 1m, "v" } } }));
+        }
+
+        [Fact]
+        public void Records_FollowTheTagsMapAndBuildBack()
+        {
+            var rec = Parse.dklStr(Tags(), "#set \"m1\" \"v\"\nroot(x=\"1\") { \"txt\" !\"raw\" leaf(y=\"2\") }");
+            Assert.Equal("root", rec["n"]);
+            Assert.Equal("v", ((IDictionary<string, object>)rec["m"])["m1"]);
+            var nodes = (List<object>)rec["c"];
+            Assert.Equal("text", ((IDictionary<string, object>)nodes[0])["t"]);
+            Assert.Equal("cdata", ((IDictionary<string, object>)nodes[1])["t"]);
+            Assert.Equal("<root x=\"1\">txt<![CDATA[raw]]><leaf y=\"2\" /></root>", Parse.buildXml(Tags(), rec));
+
+            var missing = Tags();
+            missing.Remove("meta");
+            Assert.Throws<KeyNotFoundException>(() => Parse.xmlStr(missing, "<a/>"));
+            Assert.Equal("El registro de etiquetas no es del tipo esperado, use un 'record'", Assert.Throws<Exception>(() => Parse.xmlStr("tags", "<a/>")).Message);
+            var bad = new Dictionary<string, object> { { "t", "element" }, { "n", "a" }, { "c", new List<object> { new Dictionary<string, object> { { "t", "comment" } } } } };
+            Assert.Equal("Tipo de nodo no reconocido", Assert.Throws<Exception>(() => Parse.buildXml(Tags(), bad)).Message);
+        }
+    }
+}
