@@ -70,8 +70,9 @@ namespace Caltafen
 
         public void LoadXml(string xml)
         {
+            // Control characters that GetXml writes as character references are accepted back.
             XmlDocument xmlDoc = new XmlDocument();
-            xmlDoc.LoadXml(xml);
+            xmlDoc.Load(XmlReader.Create(new StringReader(xml), new XmlReaderSettings() { CheckCharacters = false }));
             LoadXmlDoc(xmlDoc);
         }
 
@@ -177,8 +178,24 @@ namespace Caltafen
         private static string Escape(string text, bool attribute)
         {
             if (text == null) return "";
-            text = text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
-            return attribute ? text.Replace("\"", "&quot;") : text;
+            StringBuilder sb = new StringBuilder();
+            foreach (char c in text)
+            {
+                switch (c)
+                {
+                    case '&': sb.Append("&amp;"); break;
+                    case '<': sb.Append("&lt;"); break;
+                    case '>': sb.Append("&gt;"); break;
+                    case '"': sb.Append(attribute ? "&quot;" : "\""); break;
+                    default:
+                        // Control characters, such as DKTable's "\0" null marker, are written as
+                        // character references.
+                        if (c < ' ' && c != '\t' && c != '\n' && c != '\r') sb.Append("&#x").Append(((int)c).ToString("x")).Append(';');
+                        else sb.Append(c);
+                        break;
+                }
+            }
+            return sb.ToString();
         }
     }
 }

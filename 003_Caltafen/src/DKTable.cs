@@ -144,7 +144,7 @@ namespace Caltafen
       {
         foreach (IChild child in cols.Childs)
         {
-          if (child.Type == childTypes.element)
+          if (child.Type == childTypes.Node)
           {
             Element ec = (Element)child;
             if (ec.Name == "column")
@@ -171,7 +171,7 @@ namespace Caltafen
       {
         foreach (IChild child in rows.Childs)
         {
-          if (child.Type == childTypes.element)
+          if (child.Type == childTypes.Node)
           {
             Element er = (Element)child;
             if (er.Name == "row")

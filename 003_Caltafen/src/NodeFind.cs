@@ -10,7 +10,7 @@ namespace Caltafen
     {
       if (col == null) return null;
       foreach (IChild ch in col)
-        if (ch.Type == childTypes.element)
+        if (ch.Type == childTypes.Node)
           if (((Element)ch).Name == name) return (Element)ch;
       return null;
     }
@@ -22,7 +22,7 @@ namespace Caltafen
       // The list is created first, but a null source still returns null, not an empty list.
       if (col == null) return null;
       foreach (IChild ch in col)
-        if (ch.Type == childTypes.element)
+        if (ch.Type == childTypes.Node)
           if (((Element)ch).Name == name) l.Add((Element)ch);
       return l;
     }

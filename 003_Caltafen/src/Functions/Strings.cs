@@ -394,19 +394,19 @@ namespace Caltafen.Functions
 
         /// <summary>
         /// Names are trimmed and lower-cased before matching. Any unknown name falls back to UTF-8
-        /// without a byte order mark. Only "uft8bom" emits one.
+        /// without a byte order mark. Only "utf8bom" emits one.
         /// </summary>
         public static Encoding EncodingByName(string name)
         {
             switch (name.Trim().ToLower())
             {
-                case "uft7":
+                case "utf7":
                     return new UTF7Encoding();
 
-                case "uft8":
+                case "utf8":
                     return new UTF8Encoding();
 
-                case "uft32":
+                case "utf32":
                     return new UTF32Encoding();
 
                 case "unicode":
@@ -415,7 +415,7 @@ namespace Caltafen.Functions
                 case "ascii":
                     return new ASCIIEncoding();
 
-                case "uft8bom":
+                case "utf8bom":
                     return new UTF8Encoding(true);
 
                 default:
