@@ -576,7 +576,7 @@ namespace talnoza.Data.MysqlAdapter
 
                 // This is a self reference: itemparent points to another sitem row, so items form
                 // a tree and the column may be null at the root.
-                this.tmp_sql = "ALTER TABLE sitem ADD CONSTRAINT RLSItemItemParent_SItemSys_PK FOREIGN KEY  (itemparent ) REFERENCES SItem(sys_pk);";
+                this.tmp_sql = "ALTER TABLE sitem ADD CONSTRAINT RLSItemItemParent_SItemSys_PK FOREIGN KEY  (itemparent ) REFERENCES sitem(sys_pk);";
 
 
                 if (!this._logCommands)
@@ -681,7 +681,7 @@ namespace talnoza.Data.MysqlAdapter
 
 
 
-                this.tmp_sql = "Create view qryUsersByGroup AS SELECT TUser.UserID, TUser.UserName, TUser.PWD, TUser.Message, TUser.Locked, TUser.Notes, UserGroup.GroupID FROM TUser INNER JOIN (UserGroup INNER JOIN User_UserGroup_ ON UserGroup.Sys_PK=User_UserGroup_.Groups) ON TUser.Sys_PK=User_UserGroup_.Users;";
+                this.tmp_sql = "Create view qryUsersByGroup AS SELECT TUser.UserID, TUser.UserName, TUser.PWD, TUser.Message, TUser.Locked, TUser.Notes, UserGroup.GroupID FROM TUser INNER JOIN (UserGroup INNER JOIN User_UserGroup_ ON UserGroup.Sys_PK=User_UserGroup_.Groups) ON TUser.Sys_PK=User_UserGroup_.Users;".ToLower();
 
 
                 if (!this._logCommands)

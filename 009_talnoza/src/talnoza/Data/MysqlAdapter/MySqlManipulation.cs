@@ -425,7 +425,7 @@ namespace talnoza.Data.MysqlAdapter
                         this.rollback();
                     return 0;
                 }
-                cmd.CommandText = "UPDATE " + tablename + " SET sys_lock=" + Convert.ToInt32(lockid).ToString() + " WHERE IFNULL(sys_lock,1)=1 AND  sys_pk=" + sys_pk.ToString() + ";";
+                cmd.CommandText = "UPDATE " + tablename + " SET sys_lock=" + Convert.ToInt32(lockid).ToString() + " WHERE (sys_lock) IS NULL AND  sys_pk=" + sys_pk.ToString() + ";";
                 if (cmd.ExecuteNonQuery() != 1)
                 {
                     ThisAccess.LastException.Exception = new Exception("No se logró establecer el bloqueo en la fila solicitada");
@@ -461,7 +461,8 @@ namespace talnoza.Data.MysqlAdapter
             string sql, table;
             int pksave;
             MySqlCommand cmd;
-            MySqlDataReader reader = getReader("SELECT sys_table, sys_row FROM sys_lockinfo WHERE sys_token=" + ThisAccess.Session.TokenKey.ToString() + " AND sys_pk=" + lockID.ToString() + ";");
+            // sys_table holds the sys_catalog key of the table, whose objectname is the table name.
+            MySqlDataReader reader = getReader("SELECT sys_catalog.objectname, sys_lockinfo.sys_row FROM sys_lockinfo INNER JOIN sys_catalog ON sys_lockinfo.sys_table=sys_catalog.sys_pk WHERE sys_lockinfo.sys_token=" + ThisAccess.Session.TokenKey.ToString() + " AND sys_lockinfo.sys_pk=" + lockID.ToString() + ";");
             if (!reader.HasRows)
             {
                 closeReader(reader);
@@ -526,7 +527,7 @@ namespace talnoza.Data.MysqlAdapter
                 "sys_table=" + Convert.ToInt32(result).ToString() + " "+
                 "AND sys_session.sys_guid=@token " +
                 "AND (sys_session.sys_deleted) IS NULL " +
-                "AND (sys_lockinfo.sys_active) IS NULL;";
+                "AND sys_lockinfo.sys_active=1;";
             cmd.Parameters.AddWithValue("@token", ThisAccess.Session.Token);
             try
             {
@@ -1118,7 +1119,11 @@ namespace talnoza.Data.MysqlAdapter
                             fieldname = schemaTable.Rows[i]["ColumnName"].ToString();
                             switch (((MySqlDbType)schemaTable.Rows[i]["ProviderType"]).ToString().ToLower())
                             {
+                                // MySql.Data names its own types: VarChar, String, Text, Int16,
+                                // Int24, Int32, Int64, NewDecimal, Timestamp.
                                 case "varchar":
+                                case "string":
+                                case "text":
                                     colfield=entidad.addField(fieldTypes.str, fieldname, (bool)schemaTable.Rows[i]["AllowDBNull"], false, false);
                                     ((stringFieldDef)(stringField)colfield).size=(int)schemaTable.Rows[i]["ColumnSize"];
                                     break;
@@ -1128,15 +1133,20 @@ namespace talnoza.Data.MysqlAdapter
                                     ((binaryFieldDef)(binaryField)colfield).size=(int)schemaTable.Rows[i]["ColumnSize"];
                                     break;
                                 case  "smallint":
+                                case "int16":
                                     entidad.addField(fieldTypes.smallint, fieldname, (bool)schemaTable.Rows[i]["AllowDBNull"], false, false);
                                     break;
                                 case "int":
+                                case "int24":
+                                case "int32":
                                     entidad.addField(fieldTypes.integer, fieldname, (bool)schemaTable.Rows[i]["AllowDBNull"], false, false);
                                     break;
                                 case "bigint":
+                                case "int64":
                                     entidad.addField(fieldTypes.bigint, fieldname, (bool)schemaTable.Rows[i]["AllowDBNull"], false, false);
                                     break;
                                 case "decimal":
+                                case "newdecimal":
                                     colfield=entidad.addField(fieldTypes.numeric, fieldname, (bool)schemaTable.Rows[i]["AllowDBNull"], false, false);
                                     ((decimalFieldDef)(decimalField)colfield).precision=(byte)schemaTable.Rows[i]["NumericPrecision"];
                                     ((decimalFieldDef)(decimalField)colfield).scale=(byte)schemaTable.Rows[i]["NumericScale"];
@@ -1145,6 +1155,7 @@ namespace talnoza.Data.MysqlAdapter
                                     entidad.addField(fieldTypes.boolean, fieldname, (bool)schemaTable.Rows[i]["AllowDBNull"], false, false);
                                     break;
                                 case "datetime":
+                                case "timestamp":
                                     entidad.addField(fieldTypes.datetime, fieldname, (bool)schemaTable.Rows[i]["AllowDBNull"], false, false);
                                     break;
                                 case "date":
