@@ -169,7 +169,9 @@ namespace Caltafen
             foreach (var c in element.Childs)
             {
                 if (onlyElements) sb.Append(Environment.NewLine);
-                sb.Append(onlyElements ? GetXML(c, level + 1) : GetXML(c, level + 1).TrimStart());
+                // Between text, an element is written without its indentation; text is kept as it is.
+                string xml = GetXML(c, level + 1);
+                sb.Append(onlyElements || c.Type != childTypes.Node ? xml : xml.TrimStart());
             }
             if (onlyElements) sb.Append(Environment.NewLine).Append(indent);
             return sb.Append("</").Append(element.Name).Append('>').ToString();
