@@ -60,27 +60,30 @@ namespace Caltafen.Tests
             return ScriptWithInput(null, body, args);
         }
 
+        public static string ScriptWithInput(string input, string body, params string[] args)
+        {
+            return RunScript(Caltafen, input, body, args);
+        }
+
         /// <summary>
         /// Writes the script with the language header and runs it with dkl.
         /// </summary>
         public static string DklScript(string body, params string[] args)
         {
-            var folder = Folder();
-            File.WriteAllText(Path.Combine(folder, "prog.dkl"), Header + body);
-            var all = new string[args.Length + 1];
-            all[0] = "prog.dkl";
-            args.CopyTo(all, 1);
-            return Program(Dkl, folder, null, all);
+            return RunScript(Dkl, null, body, args);
         }
 
-        public static string ScriptWithInput(string input, string body, params string[] args)
+        /// <summary>
+        /// Writes the script with the language header to prog.dkl in a new folder and runs the program on it.
+        /// </summary>
+        static string RunScript(string exe, string input, string body, string[] args)
         {
             var folder = Folder();
             File.WriteAllText(Path.Combine(folder, "prog.dkl"), Header + body);
             var all = new string[args.Length + 1];
             all[0] = "prog.dkl";
             args.CopyTo(all, 1);
-            return Program(Caltafen, folder, input, all);
+            return Program(exe, folder, input, all);
         }
 
         /// <summary>

@@ -89,10 +89,10 @@ namespace talnoza.API.DB
             return sql;
         }
 
-        private static Parameters ToParameters(params Record[] records)
+        private static Parameters ToParameters(Record record)
         {
             Parameters pars = new Parameters();
-            foreach (var r in records) if (r != null) foreach (var kv in r) pars[kv.Key] = kv.Value;
+            if (record != null) foreach (var kv in record) pars[kv.Key] = kv.Value;
             return pars;
         }
 
@@ -179,8 +179,8 @@ namespace talnoza.API.DB
             foreach (var kv in data) values["set_" + kv.Key] = kv.Value;
             string sql = "UPDATE " + table + " SET " + string.Join(", ", data.Keys.Select(k => k + "=@set_" + k));
             if (!string.IsNullOrWhiteSpace(where)) sql += " WHERE " + where;
-            Clear();
-            Check(Query.execute(Command(sql), ToParameters(values, p)) >= 0 && access.LastException.Exception == null);
+            if (p != null) values.AddFrom(p);
+            Execute(sql, values);
         }
 
         public void Delete(string table, string where, Record p)

@@ -23,7 +23,6 @@ namespace talnoza.Data.DataAccess
         {
             Name = name;
             SchemaVersion = version;
-            SQLdictionary.Clear();
             if (string.IsNullOrWhiteSpace(sqlDic)) return;
             XDocument doc = sqlDic.IndexOf('<') >= 0 ? XDocument.Parse(sqlDic) : XDocument.Load(sqlDic);
             foreach (XElement command in doc.Root.Descendants())
