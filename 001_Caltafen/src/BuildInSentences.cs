@@ -28,11 +28,11 @@ namespace Caltafen
             string fileToLoad = fileName.StringValue;
 
             // Uses the configured encoding when set, otherwise UTF-8.
-            doc.LoadFile(fileToLoad, Program.settings.Encoding ?? Encoding.UTF8);
+            doc.LoadFile(fileToLoad, Program.settings.Encoding ?? Encoding.UTF8, true);
             // The loaded root replaces what an earlier run of this include loaded, so the included
-            // file's statements run once as the include element's body.
+            // file's statements run once as the include element's body; a skipped include loads none.
             element.Childs.Clear();
-            element.Childs.Add(doc.Root);
+            if (doc.Root != null) element.Childs.Add(doc.Root);
         }
 
         /// <summary>

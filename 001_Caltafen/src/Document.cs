@@ -50,13 +50,17 @@ namespace Caltafen
             LoadFile(file, Encoding.UTF8);
         }
 
-        public void LoadFile(string file, Encoding encoding)
+        /// <summary>
+        /// Loads a DKL file; include tells that it is loaded as an include, which the skip
+        /// settings may leave unread.
+        /// </summary>
+        public void LoadFile(string file, Encoding encoding, bool include = false)
         {
             if (Program.settings == null) Program.settings = new Settings();
             Syntax syntax = new Syntax(1);
             syntax.FileName = file;
             syntax.CopyPaths(Paths, syntax.Paths);
-            syntax.LoadFile(file, encoding);
+            syntax.LoadFile(file, encoding, include);
             FileName = syntax.FileName;
             SetRoot(syntax.GetNodes());
         }

@@ -108,12 +108,15 @@ namespace Caltafen
         public static void _stdin(ContextBlock context, EventGetFunction e)
         {
             if (e.Parameters.Count > 1) throw new Exception("Parámetros incorrectos en stdin");
+            // The rest of the input is read through Console.In, which holds what input() has
+            // buffered; with a time given, what has not ended by then gives "".
             string stdinVar = "";
-            using (StreamReader reader = new StreamReader(Console.OpenStandardInput(), Console.InputEncoding))
+            if (e.Parameters.Count == 1)
             {
-                if (e.Parameters.Count == 1) reader.BaseStream.ReadTimeout = Convert.ToInt32(e.Parameters[0]);
-                stdinVar=reader.ReadToEnd();
-            }            
+                var read = System.Threading.Tasks.Task.Run(() => Console.In.ReadToEnd());
+                if (read.Wait(Convert.ToInt32(e.Parameters[0]))) stdinVar = read.Result;
+            }
+            else stdinVar = Console.In.ReadToEnd();
             e.ReturnValue = context.CreateStringDataItem(stdinVar);
             e.Done = true;
         }

@@ -50,9 +50,10 @@ namespace Caltafen
         /// Loads and tokenizes a file. URLs are downloaded to a temporary file that is deleted
         /// after reading. Other paths containing '/' are tried as URIs, and missing files are
         /// looked up relative to the current file and then the search paths. Every attempt is
-        /// recorded in Program.settings.Includes.
+        /// recorded in Program.settings.Includes. The skip settings apply to includes only: a
+        /// program's own file (include false) is always read.
         /// </summary>
-        public void LoadFile(string file, System.Text.Encoding encoding)
+        public void LoadFile(string file, System.Text.Encoding encoding, bool include = true)
         {
             string includeFile = file;
             bool deleteFlag = false;
@@ -88,9 +89,9 @@ namespace Caltafen
                 }
                 catch (Exception ex)
                 {
-                    // A missing file is an error only when neither skip setting is on; otherwise
+                    // A missing include is an error only when neither skip setting is on; otherwise
                     // the lookup failure falls through to the checks below.
-                    if (!Program.settings.SkipAllIncludes && !Program.settings.SkipNotFoundIncludes)
+                    if (!include || (!Program.settings.SkipAllIncludes && !Program.settings.SkipNotFoundIncludes))
                         throw new Exception(ex.Message);
                 }
                 file = includeFile;
@@ -102,9 +103,9 @@ namespace Caltafen
             FileName = file;
             
 
-            // With all includes skipped the file is recorded but never read, so no tokens are
+            // With all includes skipped an include is recorded but never read, so no tokens are
             // loaded.
-            if (Program.settings.SkipAllIncludes)
+            if (include && Program.settings.SkipAllIncludes)
             {
 
                 include_meta.Founded = File.Exists(include_meta.FullPath);
@@ -680,7 +681,7 @@ namespace Caltafen
             int idx2 = idx;
             int lastEval = 0;
             List<TokenNode> current = quitarEOL(entreSimbolos(Tokens, idx, out idx2, new TokenNode("(", TypeOfTokens.Operador), new TokenNode(")", TypeOfTokens.Operador)));
-            if (current.Count < 1) return;
+            if (current.Count < 1) { idx = idx2; return; }
             List<TokenNode> s1 = new List<TokenNode>();
             s1.Add(new TokenNode(",", TypeOfTokens.Operador));
             s1.Add(new TokenNode(";", TypeOfTokens.Operador));
@@ -1093,9 +1094,10 @@ namespace Caltafen
             CopyPatterns(patterns, s.patterns);
             CopyPaths(Paths, s.Paths);
             CopyPaths(Paths, Document.Paths);
-            if (template != "")
+            // A model is found as a plain include is; with all includes skipped it is only recorded.
+            if (template != "" && !Program.settings.SkipAllIncludes)
             {
-                s.Load(gt(include_file, template));
+                s.Load(gt(File.Exists(include_file) ? include_file : relative(include_file), template));
                 s.FileName = include_file;
             }
             else

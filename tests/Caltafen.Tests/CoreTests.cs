@@ -68,6 +68,15 @@ namespace Caltafen.Tests
             Assert.Contains("missing.dkl\tmissing.dkl\tNot found", output);
             Assert.Contains("No se puede encontrar el archivo missing.dkl", Run.Script("#include \"missing.dkl\"\nr { a(x=\"1\") }", "-hide-log"));
             Assert.Contains("<r>", Run.Script("r\n{\n#include \"missing.dkl\"\n a(x=\"1\")\n}", "-skip-not-found-includes", "-hide-log"));
+
+            var folder = Run.Folder();
+            File.WriteAllText(Path.Combine(folder, "part.dkl"), "#include \"deep.dkl\"\npart(x=\"1\")");
+            File.WriteAllText(Path.Combine(folder, "prog.dkl"), "r\n{\n#include \"part.dkl\"\nown(y=\"2\")\n}");
+            Assert.Contains("<r>\n  <own y=\"2\" />\n</r>", Run.Program(Run.Caltafen, folder, null, "prog.dkl", "-skip-all-includes", "-hide-log"));
+            var deps = Run.Program(Run.Caltafen, folder, null, "prog.dkl", "-deps", "-skip-all-includes");
+            Assert.Contains("prog.dkl\t", deps);
+            Assert.Contains("part.dkl\t", deps);
+            Assert.DoesNotContain("deep.dkl", deps);
         }
 
         [Fact]
@@ -142,13 +151,14 @@ namespace Caltafen.Tests
     ""mundo""
   }
   #$
+  br()
   out(r=""#<r>"" i=""#<i>"" nm=""#<nm>"" t=""#<t>"")
 }
 ", "-hide-log");
             Assert.Contains("two\n", output);
             Assert.Contains("rr25\n", output);
             Assert.Contains("<row k=\"0\" />\n  <row k=\"1\" />", output);
-            Assert.Contains("<out r=\"25\" i=\"3\" nm=\"Ana\" t=\"holamundo\" />", output);
+            Assert.Contains("<br />\n  <out r=\"25\" i=\"3\" nm=\"Ana\" t=\"holamundo\" />", output);
         }
 
         [Fact]
@@ -166,7 +176,7 @@ namespace Caltafen.Tests
         [Fact]
         public void J7_BuiltInFunctions()
         {
-            var output = Run.ScriptWithInput("Ana\n", @"r
+            var output = Run.ScriptWithInput("Ana\nrest\n", @"r
 {
   #!
   call write(""w:"")
@@ -187,8 +197,9 @@ namespace Caltafen.Tests
   let v = dump_vars()
   let c = runcode(""q(a=\""1\"")"")
   call write_utf8(""ñ\n"")
+  let st = stdin(10000)
   #$
-  out(p=""#<p>"" s=""#<s>"" isn=""#<isn>"" e=""#<e>"" left=""#<left>"")
+  out(p=""#<p>"" s=""#<s>"" isn=""#<isn>"" e=""#<e>"" left=""#<left>"" st=""#<st>"")
   #!
   call print(v)
   call print(c)
@@ -196,7 +207,7 @@ namespace Caltafen.Tests
 }
 ", "-hide-log");
             Assert.Contains("w:3\n", output);
-            Assert.Contains("<out p=\"hi Ana\" s=\"1\" isn=\"1\" e=\"77\" left=\"-1\" />", output);
+            Assert.Contains("<out p=\"hi Ana\" s=\"1\" isn=\"1\" e=\"77\" left=\"-1\" st=\"rest\n\" />", output);
             Assert.Contains("name=\"Ana\"", output);
             Assert.Contains("<q a=\"1\" />", output);
             Assert.Contains("ñ\n", output);
@@ -246,7 +257,7 @@ namespace Caltafen.Tests
             File.WriteAllText(Path.Combine(folder, "gen.tpl"), "gen(ns=\"#<ns>\")\n{\n##foreach genitem.tpl>\n}\n");
             File.WriteAllText(Path.Combine(folder, "genitem.tpl"), "item(name=\"#<name>\")");
             File.WriteAllText(Path.Combine(folder, "prog.dkl"), "root\n{\n#include \"model.dkl\" WITH \"gen.tpl\"\n}\n");
-            output = Run.Program(Run.Caltafen, folder, null, "prog.dkl", "-hide-log");
+            output = Run.Program(Run.Caltafen, Path.GetTempPath(), null, Path.Combine(folder, "prog.dkl"), "-hide-log");
             Assert.Contains("<gen ns=\"Demo\">\n    <item name=\"Alpha\" />\n    <item name=\"Beta\" />", output);
         }
     }

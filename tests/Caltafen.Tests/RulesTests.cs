@@ -86,6 +86,7 @@ namespace Caltafen.Tests
             File.WriteAllText(Path.Combine(folder, "part.dkl"), Run.Header + "p\n{\n#!\ncall write(\"x\")\n#$\n}");
             File.WriteAllText(Path.Combine(folder, "prog.dkl"), Run.Header + "r\n{\n#!\nrepeat 3\n{\ninclude \"part.dkl\"\n}\ncall print(\"|\")\n#$\n}");
             Assert.Contains("xxx|", Run.Program(Run.Caltafen, folder, null, "prog.dkl", "-hide-log"));
+            Assert.StartsWith("|\n", Run.Program(Run.Caltafen, folder, null, "prog.dkl", "-hide-log", "-skip-all-includes"));
         }
     }
 }
