@@ -184,6 +184,18 @@ namespace Caltafen.Tests
             Assert.False(Connection.LockValid(db, "usergroup", lockId));
             Assert.True(Connection.LockEntity(db, "usergroup", pk) > lockId);
 
+            Connection.Execute(db, "CREATE TABLE item (sys_pk INT NOT NULL AUTO_INCREMENT PRIMARY KEY, sys_timestamp DATETIME NOT NULL, sys_guid VARCHAR(32) NOT NULL UNIQUE, sys_dtcreated DATETIME, sys_recver INT, sys_deleted BOOL, sys_lock INT, price DECIMAL(10,2))", null);
+            Connection.Execute(db, "INSERT INTO sys_catalog (sys_timestamp, sys_guid, objectname, objecttype) VALUES (NOW(), 'item', 'item', 'TABLE')", null);
+            int first = Convert.ToInt32(((IDictionary<string, object>)Connection.SaveEntityEx(db, "item", Rec("price", 2.5m)))["sys_pk"]);
+            int second = Convert.ToInt32(((IDictionary<string, object>)Connection.SaveEntityEx(db, "item", Rec("price", 1.25m)))["sys_pk"]);
+            Assert.Equal(2.5m, Connection.GetEntity(db, "item", first)["price"]);
+            Connection.LockEntity(db, "item", first);
+            Assert.True(Connection.LockValid(db, "item", Connection.LockEntity(db, "item", second)));
+            var item = Connection.GetEntity(db, "item", second);
+            item["price"] = 4m;
+            Connection.SaveEntity(db, "item", item);
+            Assert.Equal(4m, Connection.GetEntity(db, "item", second)["price"]);
+
             Connection.Erase(db, "usergroup", Convert.ToInt32(Connection.SaveEntityEx(db, "usergroup", Rec("groupid", "Borrar", "description", "x")) is IDictionary<string, object> e ? e["sys_pk"] : 0));
             Assert.Null(Connection.GetScalar(db, "SELECT sys_pk FROM usergroup WHERE groupid='Borrar'", null));
 
@@ -191,6 +203,8 @@ namespace Caltafen.Tests
             Assert.Equal(sessionId, Connection.GetSessionId(again));
             Connection.Logout(again);
             Assert.Equal("La sesión no existe o ya fue cerrada", Assert.Throws<Exception>(() => Connection.Login(qname, sessionId)).Message);
+            var other = Connection.Login(qname, "ADMIN", "");
+            Assert.Contains("bloqueado por otro usuario", Assert.Throws<Exception>(() => Connection.SaveEntity(other, "item", Connection.GetEntity(other, "item", second))).Message);
             Assert.Equal("La conexión no es del tipo esperado", Assert.Throws<Exception>(() => Connection.GetEntity(Connection.Open(qname), "usergroup", 1)).Message);
         }
     }

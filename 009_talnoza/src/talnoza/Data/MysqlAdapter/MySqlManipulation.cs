@@ -526,9 +526,11 @@ namespace talnoza.Data.MysqlAdapter
                 "WHERE "+
                 "sys_table=" + Convert.ToInt32(result).ToString() + " "+
                 "AND sys_session.sys_guid=@token " +
+                "AND sys_lockinfo.sys_pk=@lockid " +
                 "AND (sys_session.sys_deleted) IS NULL " +
                 "AND sys_lockinfo.sys_active=1;";
             cmd.Parameters.AddWithValue("@token", ThisAccess.Session.Token);
+            cmd.Parameters.AddWithValue("@lockid", lockid);
             try
             {
                 resul = cmd.ExecuteScalar();
@@ -1148,8 +1150,8 @@ namespace talnoza.Data.MysqlAdapter
                                 case "decimal":
                                 case "newdecimal":
                                     colfield=entidad.addField(fieldTypes.numeric, fieldname, (bool)schemaTable.Rows[i]["AllowDBNull"], false, false);
-                                    ((decimalFieldDef)(decimalField)colfield).precision=(byte)schemaTable.Rows[i]["NumericPrecision"];
-                                    ((decimalFieldDef)(decimalField)colfield).scale=(byte)schemaTable.Rows[i]["NumericScale"];
+                                    ((decimalFieldDef)(decimalField)colfield).precision=Convert.ToByte(schemaTable.Rows[i]["NumericPrecision"]);
+                                    ((decimalFieldDef)(decimalField)colfield).scale=Convert.ToByte(schemaTable.Rows[i]["NumericScale"]);
                                     break;
                                 case "bit":
                                     entidad.addField(fieldTypes.boolean, fieldname, (bool)schemaTable.Rows[i]["AllowDBNull"], false, false);
@@ -1179,8 +1181,8 @@ namespace talnoza.Data.MysqlAdapter
                                     break;
                                 case "numeric":
                                     colfield=entidad.addField(fieldTypes.numeric, fieldname, (bool)schemaTable.Rows[i]["AllowDBNull"], false, false);
-                                    ((decimalFieldDef)(decimalField)colfield).precision=(byte)schemaTable.Rows[i]["NumericPrecision"];
-                                    ((decimalFieldDef)(decimalField)colfield).scale=(byte)schemaTable.Rows[i]["NumericScale"];
+                                    ((decimalFieldDef)(decimalField)colfield).precision=Convert.ToByte(schemaTable.Rows[i]["NumericPrecision"]);
+                                    ((decimalFieldDef)(decimalField)colfield).scale=Convert.ToByte(schemaTable.Rows[i]["NumericScale"]);
                                     break;
                                 case "byte":
                                 case "tinyint":
