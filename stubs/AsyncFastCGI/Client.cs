@@ -20,7 +20,7 @@ namespace AsyncFastCGI
         public delegate Task RequestHandlerDelegate(Input input, Output output);
 
         internal const byte BEGIN_REQUEST = 1, ABORT_REQUEST = 2, END_REQUEST = 3, PARAMS = 4, STDIN = 5, STDOUT = 6;
-        const byte REQUEST_COMPLETE = 0, OVERLOADED = 2;
+        const byte OVERLOADED = 2;
 
         int port = 9000;
         string bindAddress = "127.0.0.1";

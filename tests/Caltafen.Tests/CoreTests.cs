@@ -22,16 +22,6 @@ namespace Caltafen.Tests
 ";
 
         [Fact]
-        public void J1_RunsScriptPrintsOutputThenDocumentWithLog()
-        {
-            var output = Run.Script(Demo);
-            Assert.Contains("Iniciado", output);
-            Assert.Contains("Terminado", output);
-            Assert.True(output.IndexOf("hola") < output.IndexOf("<page title=\"Demo\">"));
-            Assert.Contains("<answer value=\"42\" double=\"84\" />", output);
-        }
-
-        [Fact]
         public void J2_RunOptions()
         {
             var parsed = Run.Script(Demo, "-parse", "-hide-log");

@@ -23,11 +23,12 @@ namespace Caltafen.Tests
         }
 
         [Fact]
-        public void J1_RunsAScriptLikeCaltafen()
+        public void J1_RunsScriptPrintsOutputThenDocumentWithLog()
         {
-            var output = Run.DklScript("page { #!\nlet n = 6 * 7\n#$\nanswer(value=\"#<n>\") }", "-id:dk1");
+            var output = Run.DklScript("page { #!\nlet n = 6 * 7\ncall print(\"hola\")\n#$\nanswer(value=\"#<n>\" double=\"#<n*2>\") }", "-id:dk1");
             Assert.Contains("ID de ejecución: dk1", output);
-            Assert.Contains("<answer value=\"42\" />", output);
+            Assert.True(output.IndexOf("hola") < output.IndexOf("<page>"));
+            Assert.Contains("<answer value=\"42\" double=\"84\" />", output);
             Assert.Contains("Terminado", output);
         }
 

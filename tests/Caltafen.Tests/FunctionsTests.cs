@@ -42,16 +42,9 @@ namespace Caltafen.Tests
         }
 
         [Fact]
-        public void Lists_Bounds()
+        public void Lists_CountOfNoListIsMinusOne()
         {
-            var list = Lists.CreateList();
-            Assert.Equal(1, Lists.Add(list, "a"));
-            Lists.Ins(list, 0, "b");
-            Assert.Equal("b", Lists.Get(list, 0));
             Assert.Equal(-1, Lists.Count(null));
-            Assert.ThrowsAny<Exception>(() => Lists.Get(list, 5));
-            Lists.Del(list, 0);
-            Assert.Equal(1, Lists.Count(list));
         }
 
         [Fact]

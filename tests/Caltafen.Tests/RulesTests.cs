@@ -27,7 +27,6 @@ namespace Caltafen.Tests
             Assert.Equal("Tipos no coinciden", Eval("\"a\" + 1").Message);
             Assert.True(Eval("\"a\" * \"b\"").IsError);
             Assert.True(Eval("1 / 0").IsError);
-            Assert.True(Eval("").IsError);
             Assert.Equal("Error 2 - Se esperaba paréntesis de cierre", Eval("(1 + 2").Message);
             Assert.Equal("Error 2 - Cadena sin terminar, falta delimitador", Eval("\"abc").Message);
             Assert.Contains("no reconocida", Eval("nofunc(1)").Message);

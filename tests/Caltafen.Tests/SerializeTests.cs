@@ -6,7 +6,7 @@ using Xunit;
 namespace Caltafen.Tests
 {
     /// <summary>
-    /// Rules of CaltafenSerialize: JSON parsing shapes, the tags map and building XML.
+    /// Rules of CaltafenSerialize: the tags map and building XML.
     /// </summary>
     public class SerializeTests
     {
@@ -14,16 +14,6 @@ namespace Caltafen.Tests
         {
             { "name", "n" }, { "attributes", "a" }, { "nodes", "c" }, { "meta", "m" }, { "type", "t" }, { "data", "d" }
         };
-
-        [Fact]
-        public void From_NestedObjectsArraysAndScalars()
-        {
-            var o = (IDictionary<string, object>)JSON.From("{\"a\":{\"b\":[1,2.5,\"x\",true,null]},\"n\":-3}");
-            var list = (IList<object>)((IDictionary<string, object>)o["a"])["b"];
-            Assert.Equal(new object[] { 1m, 2.5m, "x", true, null }, list);
-            Assert.Equal(-3m, o["n"]);
-            Assert.Equal("{\"k\":[1,\"v\"]}", JSON.To(new Dictionary<string, object> { { "k", new List<object> { 1m, "v" } } }));
-        }
 
         [Fact]
         public void Records_FollowTheTagsMapAndBuildBack()

@@ -73,8 +73,6 @@ namespace talnoza.Connections
 
         private void Save(XDocument doc)
         {
-            string dir = Path.GetDirectoryName(Path.GetFullPath(file));
-            if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
             doc.Save(file);
         }
 

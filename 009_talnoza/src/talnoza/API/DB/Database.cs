@@ -21,8 +21,6 @@ namespace talnoza.API.DB
 
         public Database(string qname)
         {
-            if (string.IsNullOrWhiteSpace(qname) || qname.IndexOf('@') < 0)
-                throw new Exception("El nombre cualificado (QName) " + qname + " no es válido, debe tener la forma NombreConexión@GrupoAplicación");
             repository = qname.IndexOf('/') >= 0 ? qname.Split('/')[0] : "";
             qName = qname.IndexOf('/') >= 0 ? qname.Split('/')[1] : qname;
             IConnectionSet set = Manager.InitiDBISet(repository);

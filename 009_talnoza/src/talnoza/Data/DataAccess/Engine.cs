@@ -11,7 +11,6 @@ namespace talnoza.Data.DataAccess
     public abstract class Engine
     {
         public string Name { get; private set; }
-        public int SchemaVersion { get; private set; }
         public string DefaultSchema { get; set; }
         public SQLDictionary SQLdictionary { get; } = new SQLDictionary();
 
@@ -22,7 +21,6 @@ namespace talnoza.Data.DataAccess
         protected void initEngine(string name, string sqlDic, int version)
         {
             Name = name;
-            SchemaVersion = version;
             if (string.IsNullOrWhiteSpace(sqlDic)) return;
             XDocument doc = sqlDic.IndexOf('<') >= 0 ? XDocument.Parse(sqlDic) : XDocument.Load(sqlDic);
             foreach (XElement command in doc.Root.Descendants())

@@ -36,7 +36,6 @@ namespace talnoza.Data.DataModel
         private object pValue;
         public string name { get; set; }
         public string field { get; set; }
-        public bool nullable { get; set; } = true;
         public bool onlyread { get; set; }
         public bool required { get; set; }
         public bool unique { get; set; }
@@ -164,7 +163,6 @@ namespace talnoza.Data.DataModel
             }
             f.name = fieldName;
             f.field = fieldName;
-            f.nullable = nullable;
             f.onlyread = onlyread;
             f.required = required;
             fields.Add((IField)f);
