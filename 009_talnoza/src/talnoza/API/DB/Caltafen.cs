@@ -99,10 +99,11 @@ namespace talnoza.API.DB
         {
             if (data == null) throw new Exception("No hay datos que guardar");
             Entity e = new Entity(entity);
-            int pk = data.ContainsKey("sys_pk") && data["sys_pk"] != null ? Convert.ToInt32(data["sys_pk"]) : 0;
-            int recver = data.ContainsKey("sys_recver") && data["sys_recver"] != null ? Convert.ToInt32(data["sys_recver"]) : 0;
-            int lockid = data.ContainsKey("sys_lock") && data["sys_lock"] != null ? Convert.ToInt32(data["sys_lock"]) : 0;
-            string guid = data.ContainsKey("sys_guid") && data["sys_guid"] != null ? data["sys_guid"].ToString() : e.sys_guid;
+            object Control(string key) => data.TryGetValue(key, out object value) ? value : null;
+            int pk = Convert.ToInt32(Control("sys_pk"));
+            int recver = Convert.ToInt32(Control("sys_recver"));
+            int lockid = Convert.ToInt32(Control("sys_lock"));
+            string guid = Control("sys_guid")?.ToString() ?? e.sys_guid;
             e.setControlFields(pk, guid, DateTime.Now, DateTime.Now, recver, lockid, false);
             e.setLoadLevel(pk > 0 ? loadLevel.enough : loadLevel.none);
             foreach (var kv in data)
