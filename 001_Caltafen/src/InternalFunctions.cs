@@ -105,18 +105,20 @@ namespace Caltafen
         /// <summary>
         /// Método que ejecuta la función build in "stdin"
         /// </summary>
+        static System.Threading.Tasks.Task<string> pendingStdin;
         public static void _stdin(ContextBlock context, EventGetFunction e)
         {
             if (e.Parameters.Count > 1) throw new Exception("Parámetros incorrectos en stdin");
             // The rest of the input is read through Console.In, which holds what input() has
-            // buffered; with a time given, what has not ended by then gives "".
+            // buffered; with a time given, what has not ended by then gives "" and the read goes
+            // on, so a later stdin gets its text.
             string stdinVar = "";
-            if (e.Parameters.Count == 1)
+            if (pendingStdin == null) pendingStdin = System.Threading.Tasks.Task.Run(() => Console.In.ReadToEnd());
+            if (e.Parameters.Count == 0 || pendingStdin.Wait(Convert.ToInt32(e.Parameters[0])))
             {
-                var read = System.Threading.Tasks.Task.Run(() => Console.In.ReadToEnd());
-                if (read.Wait(Convert.ToInt32(e.Parameters[0]))) stdinVar = read.Result;
+                stdinVar = pendingStdin.Result;
+                pendingStdin = null;
             }
-            else stdinVar = Console.In.ReadToEnd();
             e.ReturnValue = context.CreateStringDataItem(stdinVar);
             e.Done = true;
         }

@@ -201,6 +201,18 @@ namespace Caltafen.Tests
             Assert.Contains("name=\"Ana\"", output);
             Assert.Contains("<q a=\"1\" />", output);
             Assert.Contains("ñ\n", output);
+
+            // Input that comes after stdin(ms) has given up goes to the next stdin.
+            var folder = Run.Folder();
+            File.WriteAllText(Path.Combine(folder, "late.dkl"), Run.Header + "r\n{\n#!\nlet b = stdin(100)\ncall print(\"gave up:\" + b)\nlet c = stdin()\n#$\nout(c=\"#<c>\")\n}");
+            var info = new System.Diagnostics.ProcessStartInfo(Run.Caltafen, "late.dkl -hide-log") { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (var p = System.Diagnostics.Process.Start(info))
+            {
+                Assert.EndsWith("gave up:", p.StandardOutput.ReadLine());
+                p.StandardInput.Write("late\n");
+                p.StandardInput.Close();
+                Assert.Contains("<out c=\"late\n\" />", p.StandardOutput.ReadToEnd());
+            }
         }
 
         [Fact]
