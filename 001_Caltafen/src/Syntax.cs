@@ -1094,10 +1094,13 @@ namespace Caltafen
             CopyPatterns(patterns, s.patterns);
             CopyPaths(Paths, s.Paths);
             CopyPaths(Paths, Document.Paths);
-            // A model is found as a plain include is; with all includes skipped it is only recorded.
+            // A model not found as given is taken from beside the including file; otherwise the
+            // loader looks it up (URIs, the #paths). With all includes skipped it is only recorded.
             if (template != "" && !Program.settings.SkipAllIncludes)
             {
-                s.Load(gt(File.Exists(include_file) ? include_file : relative(include_file), template));
+                string model = include_file;
+                if (!File.Exists(model) && File.Exists(Path.Combine(Path.GetDirectoryName(FileName), model))) model = Path.Combine(Path.GetDirectoryName(FileName), model);
+                s.Load(gt(model, template));
                 s.FileName = include_file;
             }
             else

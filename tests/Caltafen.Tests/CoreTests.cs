@@ -261,6 +261,8 @@ namespace Caltafen.Tests
             File.WriteAllText(Path.Combine(folder, "prog.dkl"), "root\n{\n#include \"model.dkl\" WITH \"gen.tpl\"\n}\n");
             output = Run.Program(Run.Caltafen, Path.GetTempPath(), null, Path.Combine(folder, "prog.dkl"), "-hide-log");
             Assert.Contains("<gen ns=\"Demo\">\n    <item name=\"Alpha\" />\n    <item name=\"Beta\" />", output);
+            File.WriteAllText(Path.Combine(folder, "uri.dkl"), "root\n{\n#include \"" + new System.Uri(Path.Combine(folder, "model.dkl")) + "\" WITH \"gen.tpl\"\n}\n");
+            Assert.Contains("<gen ns=\"Demo\">", Run.Program(Run.Caltafen, folder, null, "uri.dkl", "-hide-log"));
         }
     }
 }
