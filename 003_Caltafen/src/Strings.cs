@@ -23,10 +23,6 @@ namespace Caltafen
       return c.ToString() ?? "";
     }
 
-    /// <summary>
-    /// The order matters to Decode, which replaces sequences in this order; the backslash entry
-    /// comes after the letter escapes.
-    /// </summary>
     public static Char[] Equivalences()
     {
       return new Char[] {
@@ -73,10 +69,13 @@ namespace Caltafen
     {
       string s1 = "";
       if (s == null) return null;
-      s1 = s;
-      foreach (Char c in Char.Equivalences()) {
-        s1 = s1.Replace(c.Sequense, c.Character.ToString() ?? "");
-      }
+      // One pass from the left, so the second backslash of an escaped one never starts a sequence.
+      s1 = System.Text.RegularExpressions.Regex.Replace(s, @"\\.", m => {
+        foreach (Char c in Char.Equivalences()) {
+          if (m.Value == c.Sequense) return c.Character.ToString();
+        }
+        return m.Value;
+      });
       return s1;
     }
 

@@ -32,6 +32,8 @@ namespace Caltafen.Tests
             Assert.Equal(1, Records.field_typeof(rec, "a/b/s"));
             Assert.Equal(3, Records.field_typeof(rec, "a/b/l"));
             Assert.Equal(0, Records.field_typeof(rec, "a/b/none"));
+            rec["n"] = null;
+            Assert.Equal(3, Records.field_typeof(rec, "n"));
             Assert.True(Records.field_exists(rec, "A/b/c"));
             Assert.Equal(5m, Records.field_val(rec, "a/b/c"));
             Assert.True(Records.field_remove(rec, "a/b/s"));
@@ -51,14 +53,14 @@ namespace Caltafen.Tests
         public void Pivot_SumsAndFillsMissingCells()
         {
             var t = new DataTable();
-            t.Columns.Add("month"); t.Columns.Add("shop"); t.Columns.Add("sales", typeof(decimal));
-            t.Rows.Add("jan", "A", 5m); t.Rows.Add("jan", "A", 3m); t.Rows.Add("feb", "B", 2m);
-            var p = Tables.Pivot(t, "shop", "month", "sales", "-", true);
-            Assert.Equal(new[] { "month", "A", "B" }, new[] { p.Columns[0].ColumnName, p.Columns[1].ColumnName, p.Columns[2].ColumnName });
+            t.Columns.Add("the month"); t.Columns.Add("shop"); t.Columns.Add("sales", typeof(decimal));
+            t.Rows.Add("jan", "A", 5m); t.Rows.Add("jan", "A", DBNull.Value); t.Rows.Add("jan", "A", 3m); t.Rows.Add("feb", "B", 2m);
+            var p = Tables.Pivot(t, "shop", "the month", "sales", "-", true);
+            Assert.Equal(new[] { "the month", "A", "B" }, new[] { p.Columns[0].ColumnName, p.Columns[1].ColumnName, p.Columns[2].ColumnName });
             Assert.Equal("8", p.Rows[0]["A"].ToString());
             Assert.Equal("-", p.Rows[0]["B"].ToString());
             Assert.Equal("2", p.Rows[1]["B"].ToString());
-            Assert.Equal("3", Tables.Pivot(t, "shop", "month", "sales", "", false).Rows[0]["A"].ToString());
+            Assert.Equal("3", Tables.Pivot(t, "shop", "the month", "sales", "", false).Rows[0]["A"].ToString());
         }
 
         [Fact]
@@ -92,6 +94,15 @@ namespace Caltafen.Tests
             var secret = Caltafen.Functions.Strings.Encrypt("texto secreto", "test-key");
             Assert.NotEqual("texto secreto", secret);
             Assert.Equal("texto secreto", Caltafen.Functions.Strings.Decrypt(secret, "test-key"));
+            Assert.Equal(@"C:\new\table", Caltafen.Strings.Decode(Caltafen.Strings.Encode(@"C:\new\table")));
+        }
+
+        [Fact]
+        public void OS_ShellExecReadsOutputLargerThanThePipe()
+        {
+            Assert.Equal(168894, OS.shell_exec("seq", "1 30000", true, 0, false).Length);
+            var e = Assert.Throws<Exception>(() => OS.shell_exec("sh", "-c \"seq 1 30000 1>&2\"", true, 0, true));
+            Assert.StartsWith("1\n2\n", e.Message);
         }
     }
 }

@@ -34,7 +34,7 @@ namespace Caltafen.Functions
 
     public static String shell_exec(String exe, String args, bool wait, int mls, bool riseError)
     {
-      System.Diagnostics.Process pProcess = new System.Diagnostics.Process();
+      using System.Diagnostics.Process pProcess = new System.Diagnostics.Process();
 
       pProcess.StartInfo.FileName = exe;
       pProcess.StartInfo.Arguments = args;
@@ -48,6 +48,9 @@ namespace Caltafen.Functions
       }
       if (riseError & wait) pProcess.StartInfo.RedirectStandardError = true;
       pProcess.Start();
+      // Both streams are read while the process runs, so a full pipe never blocks it.
+      System.Threading.Tasks.Task<string> outRead = wait ? pProcess.StandardOutput.ReadToEndAsync() : null;
+      System.Threading.Tasks.Task<string> errRead = (riseError & wait) ? pProcess.StandardError.ReadToEndAsync() : null;
       if (wait)
       {
         // A positive mls limits the wait, but the output read below still blocks until the process
@@ -61,10 +64,10 @@ namespace Caltafen.Functions
       string output = "";
       string eOutput = "";
       if (wait)
-        output = pProcess.StandardOutput.ReadToEnd();
+        output = outRead.Result;
       if (riseError & wait)
       {
-        eOutput = pProcess.StandardError.ReadToEnd();
+        eOutput = errRead.Result;
         // Any non-blank text on standard error is raised as the exception message and the standard
         // output is discarded.
         if (!String.IsNullOrWhiteSpace(eOutput) & riseError) throw new Exception(eOutput);

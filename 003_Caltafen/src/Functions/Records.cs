@@ -169,8 +169,8 @@ namespace Caltafen.Functions
       // Con esto si es case insensitive
       if (o.ContainsKey(llf))
       {
-        // A field holding null makes GetType throw instead of returning a type code.
-        Type t = o[llf].GetType();
+        // A field holding null is reported as another type, code 3.
+        Type t = o[llf]?.GetType() ?? typeof(object);
         // DateTime is reported as text, code 1, matching how StringExpr quotes dates.
         if (t.Equals(typeof(string)) || t.Equals(typeof(DateTime)))
         {

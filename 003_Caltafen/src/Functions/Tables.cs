@@ -317,8 +317,8 @@ namespace Caltafen.Functions
                     row[0] = c;
 
                     // Single quotes are doubled so that a value such as O'Brien stays one string
-                    // literal in the Select filter.
-                    DataRow[] rows = table.Select(columnY + "='" + c.Replace("'", "''") + "'");
+                    // literal in the Select filter; the bracketed column name may hold spaces.
+                    DataRow[] rows = table.Select("[" + columnY.Replace("\\", "\\\\").Replace("]", "\\]") + "]='" + c.Replace("'", "''") + "'");
 
                     foreach (DataRow r in rows)
                     {
@@ -335,12 +335,13 @@ namespace Caltafen.Functions
                                         // The first match sees DBNull and throws, so the catch
                                         // stores the raw value. Later matches add to it. For
                                         // example, 5 then 3 gives "5" and then "8", stored as text
-                                        // because the pivot columns are string-typed.
+                                        // because the pivot columns are string-typed. A later null or
+                                        // non-numeric value leaves the total as it is.
                                         row[col] = System.Convert.ToDecimal(row[col]) + System.Convert.ToDecimal(r[columnZ]);
                                     }
                                     catch
                                     {
-                                        row[col] =  r[columnZ];
+                                        if (row[col] == System.DBNull.Value) row[col] =  r[columnZ];
                                     }
                                 }
                                 else
