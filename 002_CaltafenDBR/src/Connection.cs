@@ -132,9 +132,9 @@ namespace Caltafen.DBR
 		#endregion
 
 		/// <summary>
-		/// Keys become element names and values are written as plain text with no escaping, so a
-		/// key that is not a valid XML name or a value holding '&lt;' or '&amp;' gives XML that
-		/// CreateDicFromXMLElementData cannot load. Empty or null input gives
+		/// Keys become element names and values are written as escaped text, so a key that is not
+		/// a valid XML name gives XML that CreateDicFromXMLElementData cannot load. Empty or null
+		/// input gives
 		/// "&lt;Engine&gt;\r\n&lt;/Engine&gt;".
 		/// </summary>
 		private static string DicToXMLEngine(IDictionary<string, object> dic){
@@ -142,7 +142,7 @@ namespace Caltafen.DBR
 			if (dic!=null) foreach(KeyValuePair<string, object> kv in dic)
 			{
 				r+="<"+kv.Key+">";
-				r+=(kv.Value??"").ToString();
+				r+=System.Security.SecurityElement.Escape((kv.Value??"").ToString());
 				r+="</"+kv.Key+">\r\n";
 			}
 			r="<Engine>\r\n"+r+"</Engine>";
@@ -289,10 +289,10 @@ namespace Caltafen.DBR
 		public static IList<Object> Applications(string qName){			
 			List<Object> lst=new List<object>();
 
-			// A QName such as "Main@Sales" with no '/' gets "/" added, so GetConnectionSet takes
-			// the repository branch with the empty name before the slash. A QName that is empty,
+			// A QName such as "Main@Sales" with no '/' gets "/" put before it, so GetConnectionSet
+			// takes the repository branch with the empty name before the slash. A QName that is empty,
 			// "*" or blank becomes "@" so the '@' check in GetConnectionSet passes.
-			if (qName.IndexOf('@')>0 && qName.IndexOf('/')<0) qName+="/";
+			if (qName.IndexOf('@')>0 && qName.IndexOf('/')<0) qName="/"+qName;
 			// This test runs after qName.IndexOf, so a null qName throws before it is reached.
 			if (String.IsNullOrWhiteSpace(qName) || qName.Trim()=="*") qName="@";
 

@@ -68,7 +68,7 @@ namespace Caltafen.Tests
     set ""Engine"" = ""MY_SQL""
     set ""Host"" = ""127.0.0.1""
     set ""UserName"" = ""u""
-    set ""Password"" = ""p""
+    set ""Password"" = ""p&<q""
     set ""DefaultSchema"" = ""s""
     set ""Port"" = 3306
   }
@@ -79,6 +79,7 @@ namespace Caltafen.Tests
   get engine = ci ""$Engine""
   let before = connection_exist(""Main@Sales"")
   ref apps = applications(""*"")
+  ref named = applications(""Main@Sales"")
   ref cnns = connections(""Sales"")
   call delete_connection(""Main@Sales"")
   call del_application(""Stock"")
@@ -87,9 +88,9 @@ namespace Caltafen.Tests
   call create_connection(""Main"", info, 1, """")
   catch { let err = last_error() }
   #$
-  out(host=""#<host>"" engine=""#<engine>"" before=""#<before>"" after=""#<after>"" apps=""#<count(apps)>"" cnns=""#<count(cnns)>"" err=""#<err>"")
+  out(host=""#<host>"" engine=""#<engine>"" before=""#<before>"" after=""#<after>"" apps=""#<count(apps)>"" named=""#<count(named)>"" cnns=""#<count(cnns)>"" err=""#<err>"")
 }", "-hide-log");
-            Assert.Contains("<out host=\"127.0.0.1\" engine=\"MY_SQL\" before=\"1\" after=\"0\" apps=\"2\" cnns=\"1\" err=\"{1} Error en 'create_connection. (El nombre cualificado (QName) Main no es válido, debe tener la forma NombreConexión@GrupoAplicación", output);
+            Assert.Contains("<out host=\"127.0.0.1\" engine=\"MY_SQL\" before=\"1\" after=\"0\" apps=\"2\" named=\"2\" cnns=\"1\" err=\"{1} Error en 'create_connection. (El nombre cualificado (QName) Main no es válido, debe tener la forma NombreConexión@GrupoAplicación", output);
         }
 
         [Fact]
