@@ -17,10 +17,15 @@ namespace Caltafen.Serialize
 
             Document doc = new Document();
             if (((IDictionary<string, object>)tags).ContainsKey("xml_prefixes")) {
-                // With non-null prefixes the file is read whole and handed to xmlStr, because only
-                // that path can register the prefixes; otherwise the file loads directly.
+                // With non-null prefixes the file is read whole, in the encoding its declaration
+                // names, and handed to xmlStr, because only that path can register the prefixes;
+                // otherwise the file loads directly.
                 if (((IDictionary<string, object>)tags)["xml_prefixes"] != null)
-                    return xmlStr(tags, System.IO.File.ReadAllText(file));
+                {
+                    Encoding declared;
+                    using (XmlTextReader r = new XmlTextReader(file) { Namespaces = false }) { r.Read(); declared = r.Encoding; }
+                    return xmlStr(tags, System.IO.File.ReadAllText(file, declared));
+                }
             }
 
             doc.LoadXmlFile(file);
@@ -52,8 +57,8 @@ namespace Caltafen.Serialize
 
                     // The prefix map is passed through a parser context so prefixed names in the
                     // input resolve without their own xmlns declarations; a null string is read as
-                    // empty.
-                    getXmlDoc.Load(XmlReader.Create(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(str ?? "")), settings,
+                    // empty. The text is read as it is, whatever encoding its declaration names.
+                    getXmlDoc.Load(XmlReader.Create(new StringReader(str ?? ""), settings,
                                                     new XmlParserContext(null, ns, null, XmlSpace.Default)));
 
                 } else {

@@ -26,6 +26,14 @@ namespace Caltafen.Tests
             Assert.Equal("cdata", ((IDictionary<string, object>)nodes[1])["t"]);
             Assert.Equal("<root x=\"1\">txt<![CDATA[raw]]><leaf y=\"2\" /></root>", Parse.buildXml(Tags(), rec));
 
+            var prefixed = Tags();
+            prefixed["xml_prefixes"] = new Dictionary<string, object> { { "p", "urn:p" } };
+            var latin = "<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?><p:a>ñandú</p:a>";
+            Assert.Equal("ñandú", ((IDictionary<string, object>)((List<object>)Parse.xmlStr(prefixed, latin)["c"])[0])["d"]);
+            var file = System.IO.Path.Combine(Run.Folder(), "latin.xml");
+            System.IO.File.WriteAllText(file, latin, System.Text.Encoding.Latin1);
+            Assert.Equal("ñandú", ((IDictionary<string, object>)((List<object>)Parse.xmlFile(prefixed, file)["c"])[0])["d"]);
+
             var missing = Tags();
             missing.Remove("meta");
             Assert.Throws<KeyNotFoundException>(() => Parse.xmlStr(missing, "<a/>"));
