@@ -53,6 +53,7 @@ namespace CaltafenFastCGI
 
         public static async Task RequestHandler(Input input, Output output)
         {
+            bool ended = false;
             try
             {
                 // Every dictionary ignores key case, so the script and this code can read names
@@ -221,7 +222,7 @@ namespace CaltafenFastCGI
                             break;
                         case "binary":
                             // In binary mode a null "binary" value makes Length throw; the outer
-                            // catch then logs it and the response is not ended here.
+                            // catch then logs it and answers 500.
                             buffer = (byte[])http_response["binary"];
                             break;
                     }
@@ -234,6 +235,7 @@ namespace CaltafenFastCGI
                 // The response is ended before temp files are deleted, so the client is not kept
                 // waiting on cleanup.
                 await output.EndAsync();
+                ended = true;
 
                 //delete temporary files
                 if (http_request.ContainsKey("files"))
@@ -248,7 +250,12 @@ namespace CaltafenFastCGI
                         }
                     }
             }
-            catch (Exception ex) { Console.Error.WriteLine(ex.Message); }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex.Message);
+                // A request that fails before its response has ended is answered with 500.
+                if (!ended) { output.SetHttpStatus(500); await output.EndAsync(); }
+            }
         }
     }
 }

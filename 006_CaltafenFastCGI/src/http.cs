@@ -64,11 +64,13 @@ namespace CaltafenFastCGI
                 // these once the response has ended.
                 string temp_file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".tmp");
                 Dictionary<string, object> http_file = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                FileStream fileStream = new FileStream(temp_file, FileMode.Create, FileAccess.Write);
-                // The part stream is rewound first, since it may sit at its end after parsing.
-                file.Data.Seek(0, SeekOrigin.Begin);
-                file.Data.CopyTo(fileStream);
-                fileStream.Close();
+                using (FileStream fileStream = new FileStream(temp_file, FileMode.Create, FileAccess.Write))
+                {
+                    // The part stream is rewound first, since it may sit at its end after parsing.
+                    file.Data.Seek(0, SeekOrigin.Begin);
+                    file.Data.CopyTo(fileStream);
+                    fileStream.Close();
+                }
                 http_file["headers_string"] = "Content-Disposition:" + file.ContentDisposition + "\r\nContent-Type:" + file.ContentType;
                 http_file["filename"] = file.FileName;
                 http_file["temp_file"] = temp_file;

@@ -129,6 +129,9 @@ namespace Caltafen.Tests
                     var post = FastCgi.Request(port, new Dictionary<string, string> { { "REQUEST_METHOD", "POST" }, { "QUERY_STRING", "" }, { "CONTENT_TYPE", "application/x-www-form-urlencoded" } }, Encoding.UTF8.GetBytes("a=1&b=x%20y"));
                     Assert.EndsWith("\r\n\r\n{}{}{\"a\":\"1\",\"b\":\"x y\"}null", post);
 
+                    var failed = FastCgi.Request(port, new Dictionary<string, string> { { "REQUEST_METHOD", "POST" }, { "QUERY_STRING", "" }, { "CONTENT_TYPE", "text/plain" } }, Encoding.UTF8.GetBytes("x"));
+                    Assert.StartsWith("Status: 500 Internal Server Error\r\n", failed);
+
                     var body = "--XyZ\r\nContent-Disposition: form-data; name=\"title\"\r\n\r\nhola\r\n--XyZ\r\nContent-Disposition: form-data; name=\"up\"; filename=\"a.txt\"\r\nContent-Type: text/plain\r\n\r\nfile body\r\n--XyZ--\r\n";
                     var upload = FastCgi.Request(port, new Dictionary<string, string> { { "REQUEST_METHOD", "POST" }, { "QUERY_STRING", "" }, { "CONTENT_TYPE", "multipart/form-data; boundary=XyZ" } }, Encoding.UTF8.GetBytes(body));
                     Assert.Contains("{\"title\":\"hola\"}[{\"headers_string\":", upload);
