@@ -106,15 +106,15 @@ namespace Caltafen.WebClient {
             if ((method.Trim().ToUpper() == "POST") || (method.Trim().ToUpper() == "PUT") || (method.Trim().ToUpper() == "PATCH")) {
                 byte[] postBytes = Encoding.UTF8.GetBytes(body);
                 http.ContentLength = postBytes.Length;
-                var postStream = http.GetRequestStream();
-                postStream.Write(postBytes, 0, postBytes.Length);
+                using (var postStream = http.GetRequestStream())
+                    postStream.Write(postBytes, 0, postBytes.Length);
             }
 
             string result = "";
 
             try {
-                var response = http.GetResponse();
-                result = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                using (var response = http.GetResponse())
+                    result = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
                 return (result ?? "");
             } catch (WebException ex) {
@@ -175,8 +175,8 @@ namespace Caltafen.WebClient {
             if (async) {
                 var t = Guid.NewGuid().ToString("N").ToUpper();
 
-                wcli.UploadValuesAsync(new Uri(url), "POST", lstValues, t);
                 wcli.UploadValuesCompleted += wcli_UploadValuesCompleted;
+                wcli.UploadValuesAsync(new Uri(url), "POST", lstValues, t);
                 
                 
                 return t;
@@ -192,7 +192,8 @@ namespace Caltafen.WebClient {
             CompletePOST args = new CompletePOST();
             args.Token = e.UserState.ToString();
             args.EventInfo = e;
-            args.Data = System.Text.Encoding.Default.GetString(e.Result);
+            // A failed POST has no result: its error is in EventInfo and Data stays null.
+            if (e.Error == null) args.Data = System.Text.Encoding.Default.GetString(e.Result);
 
             OnCompletedAsyncCommand(null, args);
 

@@ -131,6 +131,8 @@ namespace Caltafen.WebClient {
                 pos += 1;
             }
 
+            // Only separators and blanks were left: the list has no more addresses.
+            if (String.IsNullOrWhiteSpace(address) && String.IsNullOrWhiteSpace(nombre)) return null;
             if (String.IsNullOrWhiteSpace(address)) throw new Exception("'" + nombre + "' No define una dirección de correo válida");
 
 

@@ -13,10 +13,10 @@ namespace Caltafen.WebClient {
             Mail mail = new Mail((IDictionary<string, Object>)data);
 
 
-            SmtpClient SmtpServer = new SmtpClient(mail.Server);
+            using SmtpClient SmtpServer = new SmtpClient(mail.Server);
             var credentials = new NetworkCredential(mail.User, mail.Password);
 
-            var msg = new MailMessage();
+            using var msg = new MailMessage();
 
             msg.From = Mail.FirstAddress(mail.From);
             Mail.Addresses(Mail.ParseAddress(mail.To), msg.To);

@@ -90,6 +90,19 @@ namespace Caltafen.Tests
             Assert.Contains("POST /api application/json\n{\"a\":1}", received);
             Assert.Equal("no such page", Assert.Throws<Exception>(() => HTTP.Request(web + "missing", "GET", null, null)).Message);
 
+            var done = new TaskCompletionSource<CompletePOST>();
+            EventHandler<CompletePOST> completed = (sender, args) => done.TrySetResult(args);
+            HTTP.OnCompletedAsyncCommand += completed;
+            try
+            {
+                var token = HTTP.Post(web + "missing", new Dictionary<string, object> { { "a", "1" } }, true);
+                Assert.True(done.Task.Wait(10000));
+                Assert.Equal(token, done.Task.Result.Token);
+                Assert.Null(done.Task.Result.Data);
+                Assert.NotNull(done.Task.Result.EventInfo.Error);
+            }
+            finally { HTTP.OnCompletedAsyncCommand -= completed; }
+
             var dest = Path.Combine(Run.Folder(), "page.txt");
             HTTP.DownloadFile(web + "file", dest);
             Assert.Equal("page GET 0", File.ReadAllText(dest));
@@ -106,6 +119,7 @@ namespace Caltafen.Tests
                 { "to", "Ana <ana@example.test>, luis@example.test" }, { "cc", "[cc@example.test]" },
                 { "subject", "Informe" }, { "body", "<p>Hola</p>" }, { "attatchments", new List<object> { attachment } }
             });
+            using (File.Open(attachment, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
             var message = smtp.Messages[0];
             Assert.Contains("To: \"Ana\" <ana@example.test>, \"luis\" <luis@example.test>", message);
             Assert.Contains("Content-Type: text/html", message);
