@@ -145,6 +145,12 @@ namespace Caltafen.Tests
             Connection.Delete(db, "person", "id=@id", Rec("id", 1m));
             Assert.Equal(0, Connection.GetTable(db, "SELECT * FROM person", null).Rows.Count);
             Assert.Contains("nope", Assert.ThrowsAny<Exception>(() => Connection.Execute(db, "SELECT nope FROM person", null)).Message);
+            Assert.Equal(1.5, Convert.ToDouble(Connection.GetScalar(db, "SELECT @x", Rec("x", 1.5f))));
+            var query = (talnoza.Data.MysqlAdapter.MySqlQuery)((talnoza.Data.DataAccess.Access)((Database)db).GetAccess()).getDataQuery();
+            Assert.Equal(-1, query.execute("no such id", null));
+            Assert.Null(query.scalar("no such id", null));
+            Assert.Null(query.rowset("no such id", null));
+            Assert.Null(query.datatable("no such id", null));
             Connection.Close(db);
             Assert.False(Connection.IsOpen(db));
         }
@@ -168,6 +174,10 @@ namespace Caltafen.Tests
             loaded["description"] = "dos";
             Connection.SaveEntity(db, "usergroup", loaded);
             Assert.Equal("dos", Connection.GetEntity(db, "usergroup", pk)["description"]);
+            var saved = (IDictionary<string, object>)Connection.SaveEntityEx(db, "usergroup", Connection.GetEntity(db, "usergroup", pk));
+            saved["description"] = "dos bis";
+            Connection.SaveEntityEx(db, "usergroup", saved);
+            Assert.Equal("dos bis", Connection.GetEntity(db, "usergroup", pk)["description"]);
             var stale = Rec("sys_pk", pk, "sys_recver", 0, "description", "tres");
             Assert.Equal("No fue posible actualizar la entidad", Assert.Throws<Exception>(() => Connection.SaveEntity(db, "usergroup", stale)).Message);
 
@@ -197,6 +207,11 @@ namespace Caltafen.Tests
             Connection.SaveEntity(db, "item", item);
             Assert.Equal(4m, Connection.GetEntity(db, "item", second)["price"]);
 
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Contains("doesn't exist", Assert.ThrowsAny<Exception>(() => Connection.GetEntity(db, "nosuchtable", 1)).Message);
+            Connection.CreateConnection("Plain@Tests", Info("information_schema"), false, "");
+            Assert.Contains("tuser", Assert.ThrowsAny<Exception>(() => Connection.Login("Plain@Tests", "ADMIN", "")).Message);
+            Assert.True(watch.Elapsed.TotalSeconds < 30);
             Connection.Erase(db, "usergroup", Convert.ToInt32(Connection.SaveEntityEx(db, "usergroup", Rec("groupid", "Borrar", "description", "x")) is IDictionary<string, object> e ? e["sys_pk"] : 0));
             Assert.Null(Connection.GetScalar(db, "SELECT sys_pk FROM usergroup WHERE groupid='Borrar'", null));
 

@@ -116,7 +116,7 @@ namespace talnoza.API.DB
             Check(lockid > 0 ? Manipulation.save(e, lockid) : Manipulation.save(e));
             data["sys_pk"] = e.sys_pk;
             data["sys_guid"] = e.sys_guid;
-            data["sys_recver"] = pk > 0 ? recver + 1 : 0;
+            data["sys_recver"] = e.sys_recver;
         }
 
         /// <summary>

@@ -246,6 +246,7 @@ namespace talnoza.Data.MysqlAdapter
             catch (Exception ex)
             {
                 pLastException.Exception = ex;
+                if (!reader.IsClosed) reader.Close();
                 return null;
             }
             
@@ -315,15 +316,22 @@ namespace talnoza.Data.MysqlAdapter
                     resultReader = comm.ExecuteReader();
           
                 }
-                catch (Exception)
+                catch (Exception x)
                 {
                     success = false;
+                    // A server error, such as bad SQL or a missing table, fails again on a retry:
+                    // it is kept as it is and returned at once.
+                    if (x is MySqlException && ((MySqlException)x).Number > 0)
+                    {
+                        this.pLastException.Exception = x;
+                        return null;
+                    }
                     System.Threading.Thread.Sleep(iSleep);
                     if (iSleep <= 10000)
                         iSleep *= 10;
                     else
                     {
-                        this.pLastException.Exception = new Exception("Error al intentar abrir el Reader [MySQL no soporta MARS]");
+                        this.pLastException.Exception = new Exception("Error al intentar abrir el Reader [MySQL no soporta MARS]", x);
                         return null;
                     }
                 }

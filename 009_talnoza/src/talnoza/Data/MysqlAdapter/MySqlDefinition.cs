@@ -92,8 +92,8 @@ namespace talnoza.Data.MysqlAdapter
         {
             MySqlCommand commd = null;
             // This flag must stay true for every create step below, or createTable and
-            // createEnumTable would skip the system tables. Each failure path after setDB resets
-            // it before returning.
+            // createEnumTable would skip the system tables. Each failure path resets it before
+            // returning.
             this.IsInitDataBaseCreate = true;
 
             try
@@ -116,6 +116,7 @@ namespace talnoza.Data.MysqlAdapter
             {
                 this.ThisAccess.LastException.Exception = e;
                 this.sErrDes = e.Message;
+                this.IsInitDataBaseCreate = false;
                 return false;
             }
 
@@ -124,7 +125,10 @@ namespace talnoza.Data.MysqlAdapter
                 // After a successful CREATE DATABASE the connection switches to the new schema, so
                 // every following statement targets it.
                 if (!this.ThisAccess.setDB(name))
+                {
+                    this.IsInitDataBaseCreate = false;
                     return false;
+                }
             }
 
             // sys_catalog has to exist first, because every later step registers its objects in it
@@ -761,8 +765,8 @@ namespace talnoza.Data.MysqlAdapter
             {
                 this.ThisAccess.LastException.Exception = e;
                 // Cleanup runs inside the catch, so any exception it raises propagates to the
-                // caller instead of being recorded.
-                cmmd.CommandText = "drop function GetTaskPercentProgressState;";
+                // caller instead of being recorded; IF EXISTS keeps a view never made from raising one.
+                cmmd.CommandText = "drop view if exists GetTaskPercentProgressState;";
                 cmmd.ExecuteNonQuery();
 
                 return false;

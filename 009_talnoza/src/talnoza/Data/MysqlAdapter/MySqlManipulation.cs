@@ -126,6 +126,8 @@ namespace talnoza.Data.MysqlAdapter
             sql = "SELECT * FROM " + getTableName(col) + " WHERE " + col.childsEntityFKey + "=" + col.parent.sys_pk.ToString() + ";";
             MySqlDataReader reader = getReader(sql);
             object newEntity;
+            if (reader == null)
+                return false;
             while (reader.Read())
             {
                 
@@ -833,6 +835,8 @@ namespace talnoza.Data.MysqlAdapter
                         ThisAccess.LastException.Exception = new Exception("No fue posible actualizar la entidad");
                         return false;
                     }
+                    // The row's sys_recver went up by one, so the entity follows it for its next save.
+                    entidad.setControlFields(entidad.sys_pk, entidad.sys_guid, entidad.sys_dtcreated, entidad.sys_timestamp, entidad.sys_recver + 1, entidad.sys_lock, entidad.sys_deleted);
                 }
             }
             catch (Exception ex)
@@ -897,7 +901,8 @@ namespace talnoza.Data.MysqlAdapter
                 LoadLevel = loadLevel.enough;
             if (reader == null)
             {
-                ThisAccess.LastException.Exception = new Exception("El registro solicitado no existe-->");
+                // The reader's own error, kept by getReader, follows the arrow.
+                ThisAccess.LastException.Exception = new Exception("El registro solicitado no existe-->" + ThisAccess.LastException.Exception?.Message, ThisAccess.LastException.Exception);
                 return false;
             }
             if (reader.HasRows)
@@ -1001,15 +1006,22 @@ namespace talnoza.Data.MysqlAdapter
                     done = true;
                     reader = cmd.ExecuteReader();
                 }
-                catch (Exception)
+                catch (Exception x)
                 {
                     done = false;
+                    // A server error, such as bad SQL or a missing table, fails again on a retry:
+                    // it is kept as it is and returned at once.
+                    if (x is MySqlException && ((MySqlException)x).Number > 0)
+                    {
+                        ThisAccess.LastException.Exception = x;
+                        return null;
+                    }
                     Thread.Sleep(timeout);
                     if (timeout < 10001)
                         timeout *= 10;
                     else
                     {
-                        ThisAccess.LastException.Exception = new Exception("Error al intentar abrir el Reader [MySQL no soporta MARS]");
+                        ThisAccess.LastException.Exception = new Exception("Error al intentar abrir el Reader [MySQL no soporta MARS]", x);
                         return null;
                     }
                 }
@@ -1038,6 +1050,9 @@ namespace talnoza.Data.MysqlAdapter
         /// <returns></returns>
         private string getTableName(Childs col)
         {
+            // Without an item factory the items are plain entities of childsEntityType, as load makes them.
+            if (col.NewItem == null)
+                return new Entity(col.childsEntityType).table;
             try
             {
                 return ((Entity)col.NewItem()).table;

@@ -38,7 +38,7 @@ namespace talnoza.Data.MysqlAdapter
         public new object scalar(string idcmd, Parameters pars)
         {
             MySqlCommand cmd = preparecommand(idcmd, pars);
-            if (cmd == null) return 0;
+            if (cmd == null) return null;
             try
             {
                 return cmd.ExecuteScalar();
@@ -57,7 +57,7 @@ namespace talnoza.Data.MysqlAdapter
         public new object rowset(string idcmd, Parameters pars)
         {
             MySqlCommand cmd = preparecommand(idcmd, pars);
-            if (cmd == null) return 0;
+            if (cmd == null) return null;
             try
             {
                 MySqlDataReader r = cmd.ExecuteReader();
@@ -79,7 +79,7 @@ namespace talnoza.Data.MysqlAdapter
         public new object dataset(string idcmd, Parameters pars)
         {
             MySqlCommand cmd = preparecommand(idcmd, pars);
-            if (cmd == null) return 0;
+            if (cmd == null) return null;
             try
             {
                 MySqlDataAdapter da = new MySqlDataAdapter(cmd);
@@ -105,7 +105,7 @@ namespace talnoza.Data.MysqlAdapter
         public new object datatable(string idcmd, Parameters pars)
         {
             MySqlCommand cmd = preparecommand(idcmd, pars);
-            if (cmd == null) return 0;
+            if (cmd == null) return null;
             try
             {
                 MySqlDataReader rd = cmd.ExecuteReader();
@@ -130,7 +130,7 @@ namespace talnoza.Data.MysqlAdapter
         public int execute(string idcmd, Parameters pcol)
         {
             MySqlCommand cmd = preparecommand(idcmd, pcol);
-            if (cmd == null) return 0;
+            if (cmd == null) return -1;
             try
             {
                 return cmd.ExecuteNonQuery();
@@ -208,6 +208,8 @@ namespace talnoza.Data.MysqlAdapter
                                     {
                                         cmd.Parameters.Add(u.Key, (MySqlDbType)753, ((byte[])u.Value).Length).Value = (byte[])u.Value;
                                     }
+                                    else
+                                        cmd.Parameters.Add(u.Key, MySqlDbType.UByte).Value = (byte)u.Value;
                                 break;
                                 case "bool": case "boolean": // (16) BIT
                                     cmd.Parameters.Add(u.Key, MySqlDbType.Bit).Value = (bool)u.Value;
@@ -218,7 +220,7 @@ namespace talnoza.Data.MysqlAdapter
                                 case "decimal": // (0) DECIMAL
                                     cmd.Parameters.Add(u.Key, MySqlDbType.Decimal).Value = (decimal)u.Value;
                                 break;
-                                case "float": // (4) FLOAT
+                                case "float": case "single": // (4) FLOAT
                                     cmd.Parameters.Add(u.Key, MySqlDbType.Float).Value = (Single)u.Value;
                                 break;
                                 case "double": // (5) DOUBLE
