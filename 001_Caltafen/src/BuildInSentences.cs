@@ -164,7 +164,8 @@ namespace Caltafen
             // without a colon are skipped.
             if (element.Attributes.ContainsKey("alias"))
             {
-                context.MapVars.Clear();
+                // A new map, so the one saved above for an outer call keeps its entries.
+                context.MapVars = new Dictionary<string, string>();
                 foreach (string aliasExp in element.Attributes["alias"].Split(','))
                 {
                     try

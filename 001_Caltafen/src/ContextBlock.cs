@@ -43,8 +43,8 @@ namespace Caltafen
                 int pos = fname.IndexOf(NameSpaceStack.Peek().name + ".");
                 if (pos == 0)
                 {
-                    // Replace removes every occurrence of the prefix, not only the leading one.
-                    return NameSpaceStack.Peek().name + "." + fname.Replace(NameSpaceStack.Peek().name+".","");
+                    // Only the leading prefix is taken off before it is put back.
+                    return NameSpaceStack.Peek().name + "." + fname.Substring((NameSpaceStack.Peek().name + ".").Length);
                 }
                 else
                 {
@@ -740,11 +740,10 @@ namespace Caltafen
             }
               var parent = i.Perform(el.Childs, cb);
             // An error raised inside the function is copied up to this context's state. The
-            // Exceptions stack is shared with the sub-context, so the same exception object is
-            // pushed a second time.
+            // sub-context shares this Exceptions stack, so the error is already on it.
             if (cb.ExceptionState) {
                 ExceptionState = true;
-                Exceptions.Push(cb.Exceptions.Peek());
+                if (!ReferenceEquals(Exceptions, cb.Exceptions)) Exceptions.Push(cb.Exceptions.Peek());
             }
             //vars locales liberadas
             cb.UnsetAllLocalVars();

@@ -62,7 +62,7 @@ namespace Caltafen
                 }
             foreach (var j in element.Meta_Attributes){
                 if(j.Key!=GTUtils.dklgt_main_template && j.Key != GTUtils.dklgt_output_file)
-                    if(j.Key.IndexOf(GTUtils.dklgt_prefix) >= 0)
+                    if(j.Key.IndexOf(GTUtils.dklgt_prefix) == 0)
                     proc.GlobalMarks[j.Key.Substring(dklgt_prefix.Length)] = j.Value;
             }
             return result;

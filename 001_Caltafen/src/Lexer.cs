@@ -165,7 +165,7 @@ namespace Caltafen
                 {
                     // Steps over the '\n' of a "\r\n" pair first, so the token's Position points
                     // at the '\n'.
-                    if (Ver_Siguiente(false) == '\n') //Adelantar el \n en un \r\n
+                    if (ch == '\r' && Ver_Siguiente(false) == '\n') //Adelantar el \n en un \r\n
                         idx++;
                     tk = new TokenNode(TokenFinLinea, TypeOfTokens.Operador);
                     tk.Position = idx;
@@ -349,6 +349,8 @@ namespace Caltafen
             // double quotes is fine.
             for(; ch != cChar && ch != '\0' ; ch = Caracter())
             {
+                // Caracter gives every blank as a space; the string keeps the blank as written.
+                if (ch == cBlanco) ch = sExpresion[idx];
                 if(ch == '\\' && UsarEscapeEstiloC)
                 {
                     ch = ReplaceEscape(); //idx apunta a la letra de escape
@@ -423,7 +425,8 @@ namespace Caltafen
                     return '\0';
             }
 
-            idx++;
+            // Steps over the blanks too, onto the escape letter that was read.
+            do idx++; while (EsBlanco(sExpresion[idx]));
             return c;
         }
         
@@ -452,8 +455,8 @@ namespace Caltafen
                 return false;
             if (tk == null)
                 return true; //Si es el primer caracter
-            if (tk.Type == TypeOfTokens.Operador && tk.Token != ")")
-                return true; //Si el anterior no fué un ')'
+            if (tk.Type == TypeOfTokens.Operador && tk.Token != ")" && tk.Token != "]" && tk.Token != "}")
+                return true; //Si el anterior no fué un ')', ']' o '}'
 
             return false;
             

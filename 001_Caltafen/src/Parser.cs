@@ -182,6 +182,7 @@ namespace Caltafen
         public void Init()
         {
             idx = 0;
+            anidacion = 0;
             ClearErrors();
         }
 
@@ -247,12 +248,10 @@ namespace Caltafen
                             case cParentesisAbre:
                                 anidacion++;
                                 idx++;
-                                // The nested result is stored, but sym is the new Expression and
-                                // not that result, so this check never sees a null from the inner
-                                // call.
+                                // A failed or empty nested expression fails the whole tree.
                                 sym = new Expression();
                                 ((Expression)sym).Symbols = Tree();
-                                if (sym == null)
+                                if (((Expression)sym).Symbols == null)
                                     return null;
                                 syms.Add(sym);
                                 break;
@@ -655,13 +654,9 @@ namespace Caltafen
                 if (l[ii].Token == "[")
                     pi2++;
 
-                if (l[ii].Token == ")")
-                    pi--;
-                if (l[ii].Token == "]")
-                    pi2--;
-
                 // An empty or blank terminator never matches, so the expression runs to the end of
-                // the line.
+                // the line. A closing bracket is tested before it closes its own pair, so the ')'
+                // of "f(x)" does not end the expression.
                 if (l[ii].Token == terminator && (pi+pi2) <= 0 && !(string.IsNullOrWhiteSpace(terminator)))
                 {
                     // i is left on the last token of the expression, because Eval steps past it
@@ -669,6 +664,11 @@ namespace Caltafen
                     i = ii - 1;
                     return str;
                 }
+
+                if (l[ii].Token == ")")
+                    pi--;
+                if (l[ii].Token == "]")
+                    pi2--;
                 // String tokens are quoted again with their contents encoded, so the text can be
                 // lexed back.
                 if (l[ii].Type == TypeOfTokens.Cadena)

@@ -97,8 +97,10 @@ namespace Caltafen
                 {
                     // Map values come without the first Mark, so "##default..." arrives here as
                     // "#default...".
-                    if (item.Value.Trim().IndexOf("#") == 0) {
+                    if (item.Value.Trim().IndexOf(Mark) == 0) {
                         if (item.Value.Substring(1).ToLower().IndexOf("default") == 0) {
+                            // Blanked even when its body is malformed and throws below.
+                            delete_entries.Add(item.Key);
                            // This skips "#default", trims, drops the next character, and then
                            // drops the closing '>' that CreateReplaceMap keeps at the end of every
                            // value.
@@ -121,7 +123,6 @@ namespace Caltafen
                                 n.is_constant = true;
                                 obj.default_property_values[n.name] = n;
                             }
-                            delete_entries.Add(item.Key);
                         }
                     }
                 }
@@ -429,7 +430,9 @@ namespace Caltafen
                         var j = 1;
                         var key = "%" + Guid.NewGuid().ToString("N") + "%";
                         string value = null;
-                        while (text[i + j] != '>' && j < text.Length) j++;
+                        while (i + j < text.Length && text[i + j] != '>') j++;
+                        // With no '>' left, the rest of the text holds no more placeholders.
+                        if (i + j >= text.Length) break;
                         value = text.Substring(i + 1, j);
                         text = text.Substring(0, i) + key + text.Substring(j + i + 1);
                         map.Add(key, value);

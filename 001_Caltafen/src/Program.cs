@@ -174,8 +174,9 @@ namespace Caltafen
         /// </summary>
         private static Assembly Default_Resolving(AssemblyLoadContext arg1, AssemblyName arg2)
         {
-            // arg2.name does not have the ext...
-            return Assembly.LoadFile(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), arg2.Name+".dll"));
+            // arg2.name does not have the ext... A name not in the folder is left to other resolvers.
+            string file = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), arg2.Name+".dll");
+            return File.Exists(file) ? Assembly.LoadFile(file) : null;
         }
 
         /// <summary>
@@ -274,12 +275,12 @@ namespace Caltafen
                 if (string.IsNullOrWhiteSpace(argument)) { }
                 else {
 
-                    // Only the text between the first and second ':' is kept, so a value such as a
-                    // drive path loses everything after its colon.
+                    // The name ends at the first ':' and the value is the whole rest, so a value
+                    // such as a drive path keeps its own colons.
                     if (argument.IndexOf(':') > 0)
                     {
                         argName = argument.Split(':')[0];
-                        argValue = argument.Split(':')[1];
+                        argValue = argument.Split(':', 2)[1];
                     }
                     else argName = argument;
 

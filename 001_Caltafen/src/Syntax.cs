@@ -64,7 +64,7 @@ namespace Caltafen
             if (file.IndexOf("http://")>=0 || file.IndexOf("https://")>=0 || file.IndexOf("ftp://")>=0 || file.IndexOf("ftps://") >= 0)
             {
                 includeFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".tmp");
-                WebClient wc = new WebClient();
+                using WebClient wc = new WebClient();
                 wc.DownloadFile(file, includeFile);
                 deleteFlag = true;
             }
@@ -110,6 +110,7 @@ namespace Caltafen
 
                 include_meta.Founded = File.Exists(include_meta.FullPath);
                 Program.settings.Includes.Add(include_meta);
+                if (File.Exists(includeFile) & deleteFlag) File.Delete(includeFile);
             }
             else
             {
@@ -125,12 +126,13 @@ namespace Caltafen
                 }
                 Program.settings.Includes.Add(include_meta);
                 string code = File.ReadAllText(includeFile, encoding);
+                // A downloaded file is removed once read, also when its code fails to load.
+                if (File.Exists(includeFile) & deleteFlag) File.Delete(includeFile);
                 include_meta.Founded = true;
                 Load(code);
                 include_meta.Loaded = true;
                 // Remembered so a later #include without an encoding keyword uses the same one.
                 currentEncoding = encoding;
-                if (File.Exists(includeFile) & deleteFlag) File.Delete(includeFile);
             }
             
 
@@ -242,7 +244,8 @@ namespace Caltafen
             if (actualToken().Type != TypeOfTokens.Identificador) Error(118);
             string id = actualToken().Token;
             if (!defines.ContainsKey(id)) Error(119);
-            if (obtenerSiguiente() == null) Error(120);
+            obtenerSiguiente();
+            if (actualToken() == null) Error(120);
             if (actualToken().Type != TypeOfTokens.Cadena) Error(120);
             try
             {
@@ -625,6 +628,7 @@ namespace Caltafen
             }
 
             if (actualToken().Type != TypeOfTokens.Operador) Error(109);
+            if (actualToken().Token != "{") Error(109);
             //Bloque de código
             if (actualToken().Token=="{")
             {
@@ -816,7 +820,6 @@ namespace Caltafen
                 Paths.Add(actualToken().Token);
             if (!Document.Paths.Contains(actualToken().Token))
                 Document.Paths.Add(actualToken().Token);
-            obtenerSiguiente();
         }
 
         /// <summary>
@@ -1072,7 +1075,7 @@ namespace Caltafen
             string template = "";
             if (verSiguiente(1) != null && verSiguiente(1).Type == TypeOfTokens.Identificador) {
                 if (verSiguiente(1).Token.ToUpper() =="WITH") {
-                    if (verSiguiente(2).Type != TypeOfTokens.Cadena) Error(130);
+                    if (verSiguiente(2) == null || verSiguiente(2).Type != TypeOfTokens.Cadena) Error(130);
                     obtenerSiguiente();
                     obtenerSiguiente();
                     template = actualToken().Token;

@@ -38,13 +38,13 @@ namespace Caltafen
         public eSolver(bool varsCaseInsensitive, Boolean functionsCaseInsensitive) 
         {
             if (varsCaseInsensitive) tableVars = new Dictionary<string, DataItem>(StringComparer.OrdinalIgnoreCase);
-            if (functionsCaseInsensitive) tableFunc = new Dictionary<string, Delegate>(StringComparer.OrdinalIgnoreCase);
+            if (!functionsCaseInsensitive) tableFunc = new Dictionary<string, Delegate>();
             parbol = null;
         }
         public eSolver(IList<ISymbol> arbol, bool varsCaseInsensitive, Boolean functionsCaseInsensitive) 
         {
             if (varsCaseInsensitive) tableVars = new Dictionary<string, DataItem>(StringComparer.OrdinalIgnoreCase);
-            if (functionsCaseInsensitive) tableFunc = new Dictionary<string, Delegate>(StringComparer.OrdinalIgnoreCase);
+            if (!functionsCaseInsensitive) tableFunc = new Dictionary<string, Delegate>();
             parbol = arbol;
         }
         public IList<ISymbol> Tree { get => parbol; set => parbol = value; }
@@ -204,12 +204,11 @@ namespace Caltafen
                 {
                     Delegate func = tableFunc[F.Id];
                     // DynamicInvoke requires the argument count and types to fit the delegate. A
-                    // non-string, non-null result must unbox exactly as decimal, or the cast
-                    // throws.
+                    // non-string, non-null result is converted to decimal.
                     res = func.DynamicInvoke(arg);
                     if (res == null) di.Null();
                     else if (res is string) di.StringValue = (string)res;
-                    else di.NumericValue = (decimal)res;
+                    else di.NumericValue = Convert.ToDecimal(res);
                     return di;
                 }
             }
@@ -228,9 +227,8 @@ namespace Caltafen
                     break;
                 case TypeOfSymbols.Numero:
                     dt = new DataItem(); 
-                    // Decimal.Parse uses the current culture, so the decimal separator depends on
-                    // the host locale.
-                    dt.NumericValue= Decimal.Parse(((Symbol)S).SymbolString);
+                    // Literals are written with '.', whatever the host locale.
+                    dt.NumericValue= Decimal.Parse(((Symbol)S).SymbolString, System.Globalization.CultureInfo.InvariantCulture);
                     break;
                 case TypeOfSymbols.Variable:
                     dt= getVar(((Symbol)S).SymbolString);
@@ -259,7 +257,7 @@ namespace Caltafen
             // Unknown operators get the loosest priority, 0, the same as assignment.
             return 0;
         }
-        private DataItem pEval(IList<ISymbol> E,ref int idx,bool rec)
+        private DataItem pEval(IList<ISymbol> E,ref int idx,bool rec, int callerPriority = 0)
         {
             DataItem res = null;
             DataItem izq = null;
@@ -283,9 +281,8 @@ namespace Caltafen
                 }
                 else izq = res;                
                 if (idx > (E.Count - 1)) { return izq; }
-                // This reuses the operand's DataItem to carry the error, so a variable's stored
-                // DataItem could be turned into an error in place.
-                if (E[idx].Type != TypeOfSymbols.Operador) { izq.Error("Se esperaba un operador"); return izq; }
+                // A new DataItem carries the error, so a variable's stored one is left as it is.
+                if (E[idx].Type != TypeOfSymbols.Operador) { DataItem err = new DataItem(); err.Error("Se esperaba un operador"); return err; }
                 op = (Symbol)E[idx];
                 po = prioridadop(op.SymbolString); 
                 idx++;
@@ -299,14 +296,15 @@ namespace Caltafen
                     pd = prioridadop(((Symbol)E[idx + 1]).SymbolString);
                     if (pd > po)
                     {
-                        der = pEval(E, ref idx,true);
+                        der = pEval(E, ref idx,true, po);
                     }
                     else
                     {
                         der = asignar(E[idx]);
-                        // Inside a recursive call, a looser operator ends the sub-expression after
-                        // applying op. The caller's idx++ then lands on that looser operator.
-                        if ((pd < po) & (rec))
+                        // Inside a recursive call, an operator no tighter than the caller's ends
+                        // the sub-expression after applying op. The caller's idx++ then lands on
+                        // that operator.
+                        if ((pd <= callerPriority) & (rec))
                         {
                             res = operacion(izq, der, op);
                             break;

@@ -432,7 +432,9 @@ namespace Caltafen
                 procChilds(context, element.Childs, contextChilds);
                 if (element.Perform == false)
                 {
-                    if (context.ExceptionState == false || context.IgnoreExceptions == true)
+                    // Only an element that pushed itself above is popped, also when one of its
+                    // children raised an error.
+                    if (contextChilds != result)
                     {
                         context.CurrentPrintableElement = null;
                         if (context.PrintableSequence.Count > 0)
@@ -824,6 +826,8 @@ namespace Caltafen
                             var curr = tnodes[i];
                             if (curr.Type == TypeOfTokens.Operador && curr.Token == "&") //by reference
                             {
+                                if (comma == false && result.Count > 0)
+                                    throw new Exception("Falta una coma como separador de parámetros");
                                 i++;
                                 if (i > tnodes.Count - 1)
                                     throw new Exception("Se esperaba un identificador después del operador &");

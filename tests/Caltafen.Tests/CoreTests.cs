@@ -35,6 +35,8 @@ namespace Caltafen.Tests
             Assert.DoesNotContain("<page", output);
             Assert.Contains("<answer value=\"42\"", File.ReadAllText(Path.Combine(folder, "out_run7.xml")));
             Assert.Contains("Output: out_run7.xml", File.ReadAllText(Path.Combine(folder, "log_run7.txt")));
+            Run.Program(Run.Caltafen, folder, null, "prog.dkl", "-output:" + Path.Combine(folder, "a:b.xml"), "-ninja");
+            Assert.True(File.Exists(Path.Combine(folder, "a:b.xml")));
 
             Assert.Equal("hola\n", Run.Script(Demo, "-ninja"));
         }
@@ -47,6 +49,8 @@ namespace Caltafen.Tests
             var folder = Run.Folder();
             Assert.Contains("No se puede encontrar el archivo none.dkl", Run.Program(Run.Caltafen, folder, null, "none.dkl"));
             Assert.Contains("[110]", Run.Script("r(", "-hide-log"));
+            File.WriteAllText(Path.Combine(folder, "lines.dkl"), "r\n{\n\n\n  a(x=\"1\"\n}\n");
+            Assert.Contains("[Ln= 5]", Run.Program(Run.Caltafen, folder, null, "lines.dkl", "-hide-log"));
         }
 
         [Fact]
@@ -101,7 +105,9 @@ namespace Caltafen.Tests
         [Fact]
         public void J6_Sentences()
         {
-            var output = Run.Script(@"doc
+            var output = Run.Script(@"#def show(expression) ""dkli-call""
+#pattern show ""show ( '&expression' )""
+doc
 {
   #!
   let a = 2
@@ -123,6 +129,7 @@ namespace Caltafen.Tests
   repeat 2 { call write(""r"") }
   function sq ( x ) { return x * x }
   let r = sq(5)
+  show ( write(sq(3)) )
   switch r
   {
     case 24 { call print(""24"") }
@@ -146,9 +153,54 @@ namespace Caltafen.Tests
 }
 ", "-hide-log");
             Assert.Contains("two\n", output);
-            Assert.Contains("rr25\n", output);
+            Assert.Contains("rr925\n", output);
             Assert.Contains("<row k=\"0\" />\n  <row k=\"1\" />", output);
             Assert.Contains("<br />\n  <out r=\"25\" i=\"3\" nm=\"Ana\" t=\"holamundo\" />", output);
+        }
+
+        [Fact]
+        public void J6_GoPastesItsBodyWithTheExposedVariables()
+        {
+            var output = Run.Script(@"#def that ""dkli-that""
+#pattern that ""that""
+#def expose(expr) ""dkli-expose""
+#pattern expose ""expose '@expr'""
+#def go(func, params, alias) ""dkli-go""
+#pattern go ""go '$func' ( '&params' ) alias '@alias'""
+doc
+{
+  #!
+  function inner ( q )
+  {
+    new r2
+    {
+      set ""v"" = ""inner""
+    }
+    expose ""r2""
+    that
+  }
+  function outer ( q )
+  {
+    new r1
+    {
+      set ""v"" = ""outer""
+    }
+    expose ""r1""
+    that
+  }
+  go outer ( 1 ) alias ""r1:a""
+  {
+    go inner ( 1 ) alias ""r2:b""
+    {
+      get x = b ""$v""
+      call print(x)
+    }
+    get y = a ""$v""
+    call print(y)
+  }
+  #$
+}", "-hide-log");
+            Assert.Contains("inner\nouter\n", output);
         }
 
         [Fact]
@@ -220,6 +272,8 @@ namespace Caltafen.Tests
         {
             var output = Run.Script("r\n{\n box\n {\n  inner(a=\"1\")\n  #!\n  let x = fxml()\n  #$\n  got(x=\"#<x>\")\n }\n}", "-hide-log");
             Assert.Contains("<got x=\"&lt;inner a=&quot;1&quot; /&gt;\" />", output);
+            output = Run.Script("r\n{\n box\n {\n  bad\n  {\n   #!\n   let z = 1 / 0\n   #$\n  }\n  #!\n  catch\n  {\n  }\n  let x = fxml()\n  #$\n  got(x=\"#<x>\")\n }\n}", "-hide-log");
+            Assert.Contains("<got x=\"&lt;bad /&gt;\" />", output);
         }
 
         [Fact]

@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.IO;
+using System.Text;
 using Xunit;
 
 namespace Caltafen.Tests
@@ -30,6 +32,30 @@ namespace Caltafen.Tests
             Assert.Equal("Error 2 - Se esperaba paréntesis de cierre", Eval("(1 + 2").Message);
             Assert.Equal("Error 2 - Cadena sin terminar, falta delimitador", Eval("\"abc").Message);
             Assert.Contains("no reconocida", Eval("nofunc(1)").Message);
+            Assert.Equal(1m, Eval("1 == 2 * 3 - 5").NumericValue);
+            Assert.True(Eval("1 + ()").IsError);
+            Assert.Equal("a\tb\nc", Eval("\"a\tb\nc\"").StringValue);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Assert.Equal(2.5m, Eval("1.5 + 1").NumericValue); }
+            finally { CultureInfo.CurrentCulture = culture; }
+
+            var grammatic = new eGrammatic(new Lexer("(1 + 2").Tokens());
+            grammatic.Init();
+            Assert.Null(grammatic.Tree());
+            grammatic.Expression = new Lexer("1 + 2").Tokens();
+            grammatic.Init();
+            Assert.NotNull(grammatic.Tree());
+        }
+
+        [Fact]
+        public void Templates_DefaultsFollowTheMarkAndAnOpenMarkStays()
+        {
+            var folder = Run.Folder();
+            File.WriteAllText(Path.Combine(folder, "t.tpl"), "$$default:label=none>[$<label>] $<open");
+            var processor = new Processor { Mark = '$' };
+            processor.Build(new SourceObject(), Path.Combine(folder, "t.tpl"), Path.Combine(folder, "t.out"), Encoding.UTF8);
+            Assert.Equal("[none] $<open", processor.Result);
         }
 
         [Fact]
@@ -40,6 +66,9 @@ namespace Caltafen.Tests
             Assert.Contains("handled\nafter\n", output);
             Assert.Contains("{1} Error en expresión: Tipos no coinciden [prog.dkl][Ln= ", output);
             Assert.DoesNotContain("<r", output);
+
+            output = Run.Script("r\n{\n#!\nfunction bad ( q )\n{\nlet z = q / 0\n}\nlet r = bad(1)\ncatch\n{\ncall pop_exception()\nlet left = last_error_code()\n}\n#$\nout(left=\"#<left>\")\n}", "-hide-log");
+            Assert.Contains("<out left=\"-1\" />", output);
         }
 
         [Fact]
