@@ -26,7 +26,7 @@ namespace Caltafen.Tests
         }
 
         public static string Caltafen => Exe("001_Caltafen", "Caltafen");
-        public static string Dkl => Exe("007_dkl", "dkl");
+        public static string Dkl => Exe("dkl", "dkl");
 
         public static string Folder()
         {
