@@ -110,20 +110,14 @@ namespace Caltafen.WebClient {
                     postStream.Write(postBytes, 0, postBytes.Length);
             }
 
-            string result = "";
-
             try {
                 using (var response = http.GetResponse())
-                    result = new StreamReader(response.GetResponseStream()).ReadToEnd();
-
-                return (result ?? "");
+                    return new StreamReader(response.GetResponseStream()).ReadToEnd();
             } catch (WebException ex) {
-                WebExceptionStatus status = ex.Status;
                 HttpWebResponse response = (HttpWebResponse)ex.Response;
                 if (response == null) throw;
 
-                System.Text.Encoding encode = System.Text.Encoding.UTF8;
-                using (StreamReader stream = new System.IO.StreamReader(response.GetResponseStream(), encode)) {
+                using (StreamReader stream = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) {
                     var s = stream.ReadToEnd();
                     throw new Exception(s, ex);
                 }
@@ -171,7 +165,6 @@ namespace Caltafen.WebClient {
             foreach (var p in dParam)
                 lstValues.Add(p.Key, (p.Value ?? "").ToString());
 
-            Byte[] returnedbytedata = null;
             if (async) {
                 var t = Guid.NewGuid().ToString("N").ToUpper();
 
@@ -181,8 +174,7 @@ namespace Caltafen.WebClient {
                 
                 return t;
             } else {
-                returnedbytedata = wcli.UploadValues(url, "POST", lstValues);
-                return System.Text.Encoding.Default.GetString(returnedbytedata);
+                return Encoding.Default.GetString(wcli.UploadValues(url, "POST", lstValues));
             }
 
         }

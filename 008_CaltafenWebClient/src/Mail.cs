@@ -95,9 +95,8 @@ namespace Caltafen.WebClient {
         public static addresses_list ParseAddress(string cad) {
             addresses_list al = new addresses_list();
             int pos = 0;
-            t_address addr = null;
             while (true) {
-                addr = getAddress(cad, ref pos);
+                var addr = getAddress(cad, ref pos);
                 if (addr != null) al.address.Add(addr);
                 else break;
             }
@@ -111,7 +110,6 @@ namespace Caltafen.WebClient {
 
             if (!(pos < str.Length)) return null;
 
-            t_address result = null;
             while (pos < str.Length) {
                 var c = str[pos];
                 if (band == 0) {
@@ -136,7 +134,7 @@ namespace Caltafen.WebClient {
             if (String.IsNullOrWhiteSpace(address)) throw new Exception("'" + nombre + "' No define una dirección de correo válida");
 
 
-            result = new t_address();
+            var result = new t_address();
             result.name = nombre.Trim();
             result.address = address.Trim();
             if (!IsValidAddress(result.address)) throw new Exception("'" + result.address + "' -No es una dirección de correo válida");
@@ -148,7 +146,7 @@ namespace Caltafen.WebClient {
         public static bool IsValidAddress(string emailaddress) {
 
             try {
-                MailAddress m = new MailAddress(emailaddress);
+                new MailAddress(emailaddress);
 
                 return true;
             } catch (FormatException) {
