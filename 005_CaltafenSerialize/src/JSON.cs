@@ -10,17 +10,17 @@ namespace Caltafen.Serialize
         /// </summary>
         public static string To(object rec)
         {
-            var JSONParameters = new fastJSON.JSONParameters {
+            var parameters = new fastJSON.JSONParameters {
                 UseExtensions = false
             };
-            return fastJSON.JSON.ToJSON(rec, JSONParameters);
+            return fastJSON.JSON.ToJSON(rec, parameters);
         }
         public static string To(object rec, bool useext)
         {
-            var JSONParameters = new fastJSON.JSONParameters {
+            var parameters = new fastJSON.JSONParameters {
                 UseExtensions = useext
             };
-            return fastJSON.JSON.ToJSON(rec, JSONParameters);
+            return fastJSON.JSON.ToJSON(rec, parameters);
         }
         /// <summary>
         /// Returns fastJSON's generic result rather than a typed object.

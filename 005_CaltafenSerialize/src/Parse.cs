@@ -38,7 +38,7 @@ namespace Caltafen.Serialize
 
 
             Document doc = new Document();
-            XmlDocument getXmlDoc = new XmlDocument();
+            XmlDocument xmlDoc = new XmlDocument();
 
             if (((IDictionary<string, object>)tags).ContainsKey("xml_prefixes")) {
                 if (((IDictionary<string, object>)tags)["xml_prefixes"] != null)
@@ -58,16 +58,16 @@ namespace Caltafen.Serialize
                     // The prefix map is passed through a parser context so prefixed names in the
                     // input resolve without their own xmlns declarations; a null string is read as
                     // empty. The text is read as it is, whatever encoding its declaration names.
-                    getXmlDoc.Load(XmlReader.Create(new StringReader(str ?? ""), settings,
+                    xmlDoc.Load(XmlReader.Create(new StringReader(str ?? ""), settings,
                                                     new XmlParserContext(null, ns, null, XmlSpace.Default)));
 
                 } else {
-                    getXmlDoc.LoadXml(str);
+                    xmlDoc.LoadXml(str);
                 }
             } else 
-                getXmlDoc.LoadXml(str);            
+                xmlDoc.LoadXml(str);            
 
-            doc.LoadXmlDoc(getXmlDoc);
+            doc.LoadXmlDoc(xmlDoc);
             return dkl((IDictionary<string, object>)tags, doc);
         }
 
