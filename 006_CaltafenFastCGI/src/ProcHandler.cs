@@ -90,10 +90,10 @@ namespace CaltafenFastCGI
                     }
                 }
 
-                Dictionary<string, string> pInput = input.GetAllParameters();
-                if (pInput != null)
+                Dictionary<string, string> parameters = input.GetAllParameters();
+                if (parameters != null)
                 {
-                    foreach (KeyValuePair<String, String> field in pInput)
+                    foreach (KeyValuePair<String, String> field in parameters)
                     {
                         http_request_headers[field.Key] = field.Value;
                     }
@@ -106,8 +106,8 @@ namespace CaltafenFastCGI
                 {
                     // Only the media type before ';' is matched, lower-cased, so
                     // "Multipart/Form-Data; boundary=x" still matches.
-                    string ext = (http_request_headers["CONTENT_TYPE"] ?? "").ToString().ToLower().Split(';')[0];
-                    switch (ext)
+                    string contentType = (http_request_headers["CONTENT_TYPE"] ?? "").ToString().ToLower().Split(';')[0];
+                    switch (contentType)
                     {
                         case "application/x-www-form-urlencoded":
                             try
@@ -214,8 +214,8 @@ namespace CaltafenFastCGI
 
                 if (http_response.ContainsKey("output"))
                 {
-                    string ho = http_response["output"].ToString().Trim().ToLower();
-                    switch (ho)
+                    string outputMode = http_response["output"].ToString().Trim().ToLower();
+                    switch (outputMode)
                     {
                         case "text":
                             buffer = Encoding.UTF8.GetBytes(http_response["text"].ToString());

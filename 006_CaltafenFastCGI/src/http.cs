@@ -48,13 +48,13 @@ namespace CaltafenFastCGI
         public static void parseMultipart(Dictionary<string, object> http_request, byte[] data)
         {
             var form = MultipartFormDataParser.Parse(new MemoryStream(data));
-            foreach (ParameterPart razor in form.Parameters)
+            foreach (ParameterPart parameter in form.Parameters)
             {
                 // The "post" dictionary is created only when a form field arrives, so a form
                 // holding only files leaves "post" unset.
                 if (!http_request.ContainsKey("post")) http_request["post"] = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 if (http_request["post"] == null) http_request["post"] = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                ((IDictionary<string, object>)http_request["post"])[razor.Name] = razor.Data;
+                ((IDictionary<string, object>)http_request["post"])[parameter.Name] = parameter.Data;
             }
 
             List<object> files = new List<object>();
