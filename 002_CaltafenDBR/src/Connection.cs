@@ -18,8 +18,7 @@ namespace Caltafen.DBR
 		// Gestión estándar -----------------------------------------------------------------------
 		public static string GetSessionId(Database db)
 		{		
-			string s=( ((Access)db.GetAccess()).Session.Token);
-			return s;		
+			return ((Access)db.GetAccess()).Session.Token;
 		}
 
 		public static object GetConnectionSet(string qName)
@@ -166,10 +165,9 @@ namespace Caltafen.DBR
 			if (_cS==null)
 				throw new System.Exception("No se pudo acceder al repositorio de conexiones indicado");
 
-			// The left test compares two equal literals and is always true, so the engine name is
-			// the part after the first '/' whenever one is present, else the whole QName. For
-			// "repo/Main@Sales" this gives "Main@Sales".
-			string fileQName=("/"=="/" & qName.IndexOf('/')>=0)?qName.Split('/')[1]:qName;
+			// The engine name is the part after the first '/' whenever one is present, else the
+			// whole QName. For "repo/Main@Sales" this gives "Main@Sales".
+			string fileQName=(qName.IndexOf('/')>=0)?qName.Split('/')[1]:qName;
 			if (fileQName.IndexOf('@')<0) throw new System.Exception("El nombre cualificado no es válido");
 
 			string apl="";
@@ -213,7 +211,7 @@ namespace Caltafen.DBR
 			}
 
 			try{
-				(_cS).DelConnection(engineName);
+				_cS.DelConnection(engineName);
 			}catch (System.Exception){
 				throw new System.Exception("No se pudo eliminar la conexión");
 			}
@@ -303,7 +301,7 @@ namespace Caltafen.DBR
 				throw new System.Exception("No se pudo acceder al repositorio de conexiones indicado");
 						
 			lst.AddRange(_cS.Applications());
-			return (List<object>)lst;
+			return lst;
 		}
 
 		// ------------------------------------------------------------- Cnns
@@ -329,7 +327,7 @@ namespace Caltafen.DBR
 			if (engineName=="@") throw new System.Exception("El nombre de aplicación indicado no es válido o no ha completado la expresión después del símbolo '@'");
 						
 			lst.AddRange(_cS.Connections(engineName.Split('@')[1]));
-			return (List<object>)lst;
+			return lst;
 		}
 
 
@@ -397,7 +395,7 @@ namespace Caltafen.DBR
 			return db.BaseQName;
 		}
 
-		public static int Execute(global::talnoza.API.DB.Database db, string sql, object p)	{
+		public static int Execute(Database db, string sql, object p)	{
 			return db.Execute(sql, ObjectToRecord(p));
 		}
 
@@ -438,9 +436,7 @@ namespace Caltafen.DBR
 
 		public static IDictionary<string, object> GetRecord(Database db, string sql, object p)
 		{
-			Record rs=db.GetRecord(sql, ObjectToRecord(p));
-			if (rs==null) return null;
-			return rs;
+			return db.GetRecord(sql, ObjectToRecord(p));
 		}
 
 		public static void Update(Database db, string table, object data, string where, object p){
