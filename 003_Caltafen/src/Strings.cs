@@ -20,18 +20,18 @@ namespace Caltafen
         if (c == c1.Character) return c1.Sequense;
       }
       // Characters without an escape sequence pass through unchanged.
-      return c.ToString() ?? "";
+      return c.ToString();
     }
 
     public static Char[] Equivalences()
     {
       return new Char[] {
-        new Char( (char)00,   @"\0" ),
+        new Char( '\0',  @"\0"  ),
         new Char( '\n',  @"\n"  ),
         new Char( '\t',  @"\t"  ),
         new Char( '\v',  @"\v"  ),
         new Char( '\b',  @"\b"  ),
-        new Char( (char)13,   @"\r" ),
+        new Char( '\r',  @"\r"  ),
         new Char( '\f',  @"\f"  ),
         new Char( '\a',  @"\a"  ),
         new Char( '\\',  @"\\"  ),
@@ -67,16 +67,14 @@ namespace Caltafen
 
     public static string Decode(string s)
     {
-      string s1 = "";
       if (s == null) return null;
       // One pass from the left, so the second backslash of an escaped one never starts a sequence.
-      s1 = System.Text.RegularExpressions.Regex.Replace(s, @"\\.", m => {
+      return System.Text.RegularExpressions.Regex.Replace(s, @"\\.", m => {
         foreach (Char c in Char.Equivalences()) {
           if (m.Value == c.Sequense) return c.Character.ToString();
         }
         return m.Value;
       });
-      return s1;
     }
 
     /// <summary>

@@ -15,8 +15,7 @@ namespace Caltafen.Functions
       if (obj == null) throw new Exception("El objeto recibido no puede ser nulo.");
       if (!(obj is IDictionary<string, object>)) throw new Exception("El tipo del objeto no es válido.");
       IDictionary<string, object> dic = (IDictionary<string, object>)obj;
-      List<object> l = new List<object>(dic.Keys);
-      return l;
+      return new List<object>(dic.Keys);
     }
 
     public static int Count(object list)

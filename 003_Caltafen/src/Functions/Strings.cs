@@ -28,7 +28,6 @@ namespace Caltafen.Functions
         /// </summary>
         public static string hmacsha256(string message, string key)
         {
-            string v = "";
             System.Text.Encoding encoding = System.Text.Encoding.UTF8;
             byte[] keyByte = encoding.GetBytes(key);
             
@@ -37,9 +36,8 @@ namespace Caltafen.Functions
                 // Hash is only filled by ComputeHash, so it must be read after this call and
                 // before the object is disposed.
                 hmacsha256.ComputeHash(encoding.GetBytes(message));
-                v = ByteToString(hmacsha256.Hash);
+                return ByteToString(hmacsha256.Hash);
             }
-            return v;
         }
 
         /// <summary>
@@ -67,12 +65,10 @@ namespace Caltafen.Functions
         public static string ReplaceAnyChar(string cad , string chars, string ch )
         {
             string r = cad;
-            
-            string cchars = chars;
-            
-            for (int i = 0; i < cchars.Length; i++)
+
+            for (int i = 0; i < chars.Length; i++)
             {
-                char c = cchars[i];
+                char c = chars[i];
                 r = r.Replace(c,ch[0]);
             }
 
@@ -88,11 +84,9 @@ namespace Caltafen.Functions
         {
             string r = cad;
 
-            string kchars = cad;
-
-            for (int i = 0; i < kchars.Length; i++)
+            for (int i = 0; i < cad.Length; i++)
             {
-                char c = kchars[i];
+                char c = cad[i];
                 if (chars.IndexOf(c) < 0)
                     r = r.Replace(c, ch[0]);
             }
@@ -124,10 +118,9 @@ namespace Caltafen.Functions
                 return false;
             else
             {
-                string cadena = cad;
-                for (int i = 0; i < cadena.Length; i++)
+                for (int i = 0; i < cad.Length; i++)
                 {
-                    char l = cadena[i];
+                    char l = cad[i];
                     if (c[0] == l)
                         return true;
                 }
@@ -137,10 +130,9 @@ namespace Caltafen.Functions
 
         public static bool ContainsChar(string cad,string chars)
         {
-            string cchars = chars;
-            for (int i = 0; i < cchars.Length; i++)
+            for (int i = 0; i < chars.Length; i++)
             {
-                char c = cchars[i];
+                char c = chars[i];
                 if (cad.IndexOf(c) >= 0)
                     return true;
             }
@@ -450,16 +442,12 @@ namespace Caltafen.Functions
         /// </summary>
         public static string Encrypt(string txtData, string key)
         {
-            string password= key;
-
             byte[] content = System.Text.Encoding.Unicode.GetBytes(txtData);
 
             using (Aes aes = Aes.Create())
             {
-                Rfc2898DeriveBytes KeyBytes;
                 byte[] sal = System.Text.Encoding.ASCII.GetBytes("SALT_PLACEHOLDER");
-
-                KeyBytes = new Rfc2898DeriveBytes(password, sal);
+                Rfc2898DeriveBytes KeyBytes = new Rfc2898DeriveBytes(key, sal);
 
                 aes.Key = KeyBytes.GetBytes(32);
                 aes.IV = KeyBytes.GetBytes(16);
@@ -487,15 +475,12 @@ namespace Caltafen.Functions
         /// </summary>
         public static string Decrypt(string DataEncript, string key)
         {
-            string password = key;
             byte[] content = System.Convert.FromBase64String(DataEncript);
 
             using (Aes aes = Aes.Create())
             {
-                Rfc2898DeriveBytes KeyBytes;
                 byte[] sal = System.Text.Encoding.ASCII.GetBytes("SALT_PLACEHOLDER");
-
-                KeyBytes = new Rfc2898DeriveBytes(password, sal);
+                Rfc2898DeriveBytes KeyBytes = new Rfc2898DeriveBytes(key, sal);
 
                 aes.Key = KeyBytes.GetBytes(32);
                 aes.IV = KeyBytes.GetBytes(16);
@@ -523,11 +508,9 @@ namespace Caltafen.Functions
             MD5 md5 = System.Security.Cryptography.MD5.Create();
 
             System.Text.ASCIIEncoding ascii = new System.Text.ASCIIEncoding();
-            byte[] hash = null;
-
             System.Text.StringBuilder s = new System.Text.StringBuilder();
 
-            hash = md5.ComputeHash(ascii.GetBytes(data));
+            byte[] hash = md5.ComputeHash(ascii.GetBytes(data));
 
             for(int i = 0; i < hash.Length; i++)
               s.AppendFormat("{0:x2}",hash[i]);
@@ -544,11 +527,9 @@ namespace Caltafen.Functions
              MD5 md5 = System.Security.Cryptography.MD5.Create();
 
             System.Text.Encoding enc = Strings.EncodingByName(encodingName);
-            byte[] hash = null;
-
             System.Text.StringBuilder s = new System.Text.StringBuilder();
 
-            hash = md5.ComputeHash(enc.GetBytes(data));
+            byte[] hash = md5.ComputeHash(enc.GetBytes(data));
 
             for(int i = 0; i < hash.Length; i++)
               s.AppendFormat("{0:x2}",hash[i]);
