@@ -125,16 +125,16 @@ namespace Caltafen
         foreach (Element elem in NodeFind.ByName(d.Root.Childs, "property"))
         {
           if (!elem.Attributes.ContainsKey("name")) throw new Exception("La propiedad no tiene un nombre definido");
-          Type t2 = null;
+          Type propertyType = null;
           // A property without a type is read as string; an unknown type name also becomes string
           // through typeByName.
-          if (!elem.Attributes.ContainsKey("type")) t2 = typeof(string); else t2 = typeByName(elem.Attributes["type"]);
+          if (!elem.Attributes.ContainsKey("type")) propertyType = typeof(string); else propertyType = typeByName(elem.Attributes["type"]);
           try
           {
             // A blank value stores the type default, for example 0 for Int and null for String;
             // any conversion failure is ignored, so the property is simply not set.
-            if (string.IsNullOrWhiteSpace(elem.Attributes["value"])) prop[elem.Attributes["name"]] = defaultValue(t2);
-            else prop[elem.Attributes["name"]] = Convert.ChangeType(elem.Attributes["value"], t2, CultureInfo.InvariantCulture);
+            if (string.IsNullOrWhiteSpace(elem.Attributes["value"])) prop[elem.Attributes["name"]] = defaultValue(propertyType);
+            else prop[elem.Attributes["name"]] = Convert.ChangeType(elem.Attributes["value"], propertyType, CultureInfo.InvariantCulture);
           }
           catch (Exception) { };
         }
@@ -362,7 +362,6 @@ namespace Caltafen
       if (t == typeof(Int32) || t == typeof(Int32?) || t == typeof(UInt32) || t == typeof(UInt32?)) return "Int";
       if (t == typeof(Int64) || t == typeof(Int64?) || t == typeof(UInt64) || t == typeof(UInt64?)) return "Long";
       // float and double are written as Decimal and so load back as decimal.
-      if (t == typeof(float) || t == typeof(float?)) return "Decimal";
       if (t == typeof(float) || t == typeof(float?)) return "Decimal";
       if (t == typeof(double) || t == typeof(double?)) return "Decimal";
       if (t == typeof(decimal) || t == typeof(decimal?)) return "Decimal";

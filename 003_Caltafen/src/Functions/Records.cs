@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System;
-using System.Collections.Generic;
 
 namespace Caltafen.Functions
 {
@@ -51,7 +49,7 @@ namespace Caltafen.Functions
           fl = ov.Keys.ToArray();
       }
      
-      Dictionary<string, string> a = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
+      Dictionary<string, string> aliases = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
 
       if (!String.IsNullOrWhiteSpace(alias)) {
         // Alias pairs are split with the field delimiter, for example "a:x,b:y" maps a to x and b
@@ -63,7 +61,7 @@ namespace Caltafen.Functions
           {
             // An item without the alias separator fails at index 1 and is reported as an invalid
             // expression.
-            a[item.Split(delimiteralias[0])[0].Trim()] = item.Split(delimiteralias[0])[1].Trim();
+            aliases[item.Split(delimiteralias[0])[0].Trim()] = item.Split(delimiteralias[0])[1].Trim();
           }
           catch (Exception)
           {
@@ -76,7 +74,7 @@ namespace Caltafen.Functions
       {
         String dkey = f.Trim();
         Object srcval = null;
-        if (a.ContainsKey(f.Trim())) dkey = a[f.Trim()].Trim();
+        if (aliases.ContainsKey(f.Trim())) dkey = aliases[f.Trim()].Trim();
         // Fields missing from the source are still written to the destination with a null value.
         if (ov.ContainsKey(f.Trim())) srcval = ov[f.Trim()];
         dv[dkey] = srcval;        
@@ -93,22 +91,22 @@ namespace Caltafen.Functions
       IDictionary<string, object> o = (IDictionary<string, object>)obj;
 
       // Trabajando sobre los campos.
-      String[] ll = str.Split('/');
-      String llf = "";
-      if (ll.Length > 1)
+      String[] path = str.Split('/');
+      String field = "";
+      if (path.Length > 1)
       {
-        llf = ll[ll.Length - 1];
-        for (int i = 0; i < ll.Length - 1; i++)
+        field = path[path.Length - 1];
+        for (int i = 0; i < path.Length - 1; i++)
         {
-          if (!(o[ll[i]] is IDictionary<string, object>)) throw new Exception("No es un record");
-          o = (IDictionary<string, object>)o[ll[i]];
+          if (!(o[path[i]] is IDictionary<string, object>)) throw new Exception("No es un record");
+          o = (IDictionary<string, object>)o[path[i]];
         }
       }
-      else { llf = str; }
+      else { field = str; }
       // Con esto si es case insensitive
-      if (o.ContainsKey(llf))
+      if (o.ContainsKey(field))
       {
-        o.Remove(llf);
+        o.Remove(field);
         return true;
       }
       else
@@ -124,20 +122,20 @@ namespace Caltafen.Functions
       IDictionary<string, object> o = (IDictionary<string, object>)obj;
 
       // Trabajando sobre los campos.
-      String[] ll = str.Split('/');
-      String llf = "";
-      if (ll.Length > 1)
+      String[] path = str.Split('/');
+      String field = "";
+      if (path.Length > 1)
       {
-        llf = ll[ll.Length - 1];
-        for (int i = 0; i < ll.Length - 1; i++)
+        field = path[path.Length - 1];
+        for (int i = 0; i < path.Length - 1; i++)
         {
-          if (!(o[ll[i]] is IDictionary<string, object>)) throw new Exception("No es un record");
-          o = (IDictionary<string, object>)o[ll[i]];
+          if (!(o[path[i]] is IDictionary<string, object>)) throw new Exception("No es un record");
+          o = (IDictionary<string, object>)o[path[i]];
         }
       }
-      else { llf = str; }
+      else { field = str; }
       // Con esto si es case insensitive
-      if (o.ContainsKey(llf))
+      if (o.ContainsKey(field))
       {
         return true;
       }
@@ -154,23 +152,23 @@ namespace Caltafen.Functions
       IDictionary<string, object> o = (IDictionary<string, object>)obj;
 
       // Trabajando sobre los campos.
-      String[] ll = str.Split('/');
-      String llf = "";
-      if (ll.Length > 1)
+      String[] path = str.Split('/');
+      String field = "";
+      if (path.Length > 1)
       {
-        llf = ll[ll.Length - 1];
-        for (int i = 0; i < ll.Length - 1; i++)
+        field = path[path.Length - 1];
+        for (int i = 0; i < path.Length - 1; i++)
         {
-          if (!(o[ll[i]] is IDictionary<string, object>)) throw new Exception("No es un record");
-          o = (IDictionary<string, object>)o[ll[i]];
+          if (!(o[path[i]] is IDictionary<string, object>)) throw new Exception("No es un record");
+          o = (IDictionary<string, object>)o[path[i]];
         }
       }
-      else { llf = str; }
+      else { field = str; }
       // Con esto si es case insensitive
-      if (o.ContainsKey(llf))
+      if (o.ContainsKey(field))
       {
         // A field holding null is reported as another type, code 3.
-        Type t = o[llf]?.GetType() ?? typeof(object);
+        Type t = o[field]?.GetType() ?? typeof(object);
         // DateTime is reported as text, code 1, matching how StringExpr quotes dates.
         if (t.Equals(typeof(string)) || t.Equals(typeof(DateTime)))
         {
@@ -210,22 +208,22 @@ namespace Caltafen.Functions
       IDictionary<string, object> o = (IDictionary<string, object>)obj;
 
       // Trabajando sobre los campos.
-      String[] ll = str.Split('/');
-      String llf = "";
-      if (ll.Length > 1)
+      String[] path = str.Split('/');
+      String field = "";
+      if (path.Length > 1)
       {
-        llf = ll[ll.Length - 1];
-        for (int i = 0; i < ll.Length - 1; i++)
+        field = path[path.Length - 1];
+        for (int i = 0; i < path.Length - 1; i++)
         {
-          if (!(o[ll[i]] is IDictionary<string, object>)) throw new Exception("No es un record");
-          o = (IDictionary<string, object>)o[ll[i]];
+          if (!(o[path[i]] is IDictionary<string, object>)) throw new Exception("No es un record");
+          o = (IDictionary<string, object>)o[path[i]];
         }
       }
-      else { llf = str; }
+      else { field = str; }
       // Con esto si es case insensitive
-      if (o.ContainsKey(llf))
+      if (o.ContainsKey(field))
       {
-        return o[llf];
+        return o[field];
       }
       else
       {
@@ -241,28 +239,28 @@ namespace Caltafen.Functions
       IDictionary<string, object> o = (IDictionary<string, object>)obj;
 
       // Trabajando sobre los campos.
-      String[] ll = str.Split('/');
-      String llf = "";
+      String[] path = str.Split('/');
+      String field = "";
       // Any failure along the path, including a missing middle key, returns the default instead of
       // throwing.
       try
       {
-        if (ll.Length > 1)
+        if (path.Length > 1)
         {
-          llf = ll[ll.Length - 1];
-          for (int i = 0; i < ll.Length - 1; i++)
+          field = path[path.Length - 1];
+          for (int i = 0; i < path.Length - 1; i++)
           {
-            if (!(o[ll[i]] is IDictionary<string, object>)) throw new Exception("No es un record");
-            o = (IDictionary<string, object>)o[ll[i]];
+            if (!(o[path[i]] is IDictionary<string, object>)) throw new Exception("No es un record");
+            o = (IDictionary<string, object>)o[path[i]];
           }
         }
-        else { llf = str; }
+        else { field = str; }
         // Con esto si es case insensitive
-        if (o.ContainsKey(llf))
+        if (o.ContainsKey(field))
         {
           // A stored null also yields the default value.
-          if (o[llf] == null) return val;
-          return o[llf];
+          if (o[field] == null) return val;
+          return o[field];
         }
         return val;
       }

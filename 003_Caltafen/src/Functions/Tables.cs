@@ -178,9 +178,9 @@ namespace Caltafen.Functions
             DKTable newtbl = new DKTable();
             newtbl.TableName = "Table";
             
-            IDictionary<string, object> record2 = (IDictionary<string, object>)record;
+            IDictionary<string, object> fields = (IDictionary<string, object>)record;
 
-            foreach (var v in record2)
+            foreach (var v in fields)
             {
                if (v.Value != null)
                 {
@@ -216,9 +216,9 @@ namespace Caltafen.Functions
         {
            DataRow newrow = table.NewRow();
 
-            IDictionary<string, object> record2 = (IDictionary<string, object>)record;
+            IDictionary<string, object> fields = (IDictionary<string, object>)record;
 
-             foreach (var v in record2)
+             foreach (var v in fields)
             {
                 if (table.Columns.Contains(v.Key))
                     newrow[v.Key] = v.Value;
@@ -236,9 +236,9 @@ namespace Caltafen.Functions
         {
             DataRow newrow = table.NewRow();
 
-            IDictionary<string, object> record2 = (IDictionary<string, object>)record;
+            IDictionary<string, object> fields = (IDictionary<string, object>)record;
 
-            foreach (var v in record2)
+            foreach (var v in fields)
             {
                 if (table.Columns.Contains(v.Key))
                     newrow[v.Key] = v.Value;
@@ -256,9 +256,9 @@ namespace Caltafen.Functions
         {
             DataRow updrow = table.Rows[row];
 
-            IDictionary<string, object> record2 = (IDictionary<string, object>)record;
+            IDictionary<string, object> fields = (IDictionary<string, object>)record;
 
-            foreach (var v in record2)
+            foreach (var v in fields)
             {
                 if (table.Columns.Contains(v.Key))
                   updrow[v.Key] = v.Value;
