@@ -147,7 +147,7 @@ namespace talnoza.Data.MysqlAdapter
 
             }
 
-            return null; ;
+            return null;
         }
 
 
@@ -167,13 +167,13 @@ namespace talnoza.Data.MysqlAdapter
             try
             {
 
-                this.Host = xmlDoc.Element("Engine").Element("Host").Value.ToString();
-                this.userName = xmlDoc.Element("Engine").Element("UserName").Value.ToString();
-                this.PWD = xmlDoc.Element("Engine").Element("Password").Value.ToString();
-                this.DefaultSchema = xmlDoc.Element("Engine").Element("DefaultSchema").Value.ToString();
-                this.Port = uint.Parse(xmlDoc.Element("Engine").Element("Port").Value.ToString());
+                this.Host = xmlDoc.Element("Engine").Element("Host").Value;
+                this.userName = xmlDoc.Element("Engine").Element("UserName").Value;
+                this.PWD = xmlDoc.Element("Engine").Element("Password").Value;
+                this.DefaultSchema = xmlDoc.Element("Engine").Element("DefaultSchema").Value;
+                this.Port = uint.Parse(xmlDoc.Element("Engine").Element("Port").Value);
                 if (xmlDoc.Element("Engine").Element("SSLMode")!=null)
-                    SSLMode = int.Parse(xmlDoc.Element("Engine").Element("SSLMode").Value.ToString());
+                    SSLMode = int.Parse(xmlDoc.Element("Engine").Element("SSLMode").Value);
             }
             catch (Exception)
             {

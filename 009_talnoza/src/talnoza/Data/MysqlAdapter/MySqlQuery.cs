@@ -35,7 +35,7 @@ namespace talnoza.Data.MysqlAdapter
         /// Ejecuta un comando SQL que devuelve un valor simple con la configuración de parámetros actual
         /// </summary>
         /// <returns>El valor resultado de la consulta</returns>
-        public new object scalar(string idcmd, Parameters pars)
+        public object scalar(string idcmd, Parameters pars)
         {
             MySqlCommand cmd = preparecommand(idcmd, pars);
             if (cmd == null) return null;
@@ -54,7 +54,7 @@ namespace talnoza.Data.MysqlAdapter
         /// Ejecuta un comando SQL que devuelve un rowset
         /// </summary>
         /// <returns>El lector de datos a ser procesado por el llamador</returns>
-        public new object rowset(string idcmd, Parameters pars)
+        public object rowset(string idcmd, Parameters pars)
         {
             MySqlCommand cmd = preparecommand(idcmd, pars);
             if (cmd == null) return null;
@@ -76,7 +76,7 @@ namespace talnoza.Data.MysqlAdapter
         /// <param name="idcmd">Identificador del comando en el diccionario de consultas</param>
         /// <param name="pars">Colección de parámetros bajo el patron clave => valor</param>
         /// <returns>El dataset con los registros solicitados</returns>
-        public new object dataset(string idcmd, Parameters pars)
+        public object dataset(string idcmd, Parameters pars)
         {
             MySqlCommand cmd = preparecommand(idcmd, pars);
             if (cmd == null) return null;
@@ -102,7 +102,7 @@ namespace talnoza.Data.MysqlAdapter
         /// <param name="idcmd">Identificador del comando en el diccionario de consultas</param>
         /// <param name="pars">Colección de parámetros bajo el patron clave => valor</param>
         /// <returns>El datatable con los registros solicitados</returns>
-        public new object datatable(string idcmd, Parameters pars)
+        public object datatable(string idcmd, Parameters pars)
         {
             MySqlCommand cmd = preparecommand(idcmd, pars);
             if (cmd == null) return null;
@@ -206,7 +206,7 @@ namespace talnoza.Data.MysqlAdapter
                                 case "byte": case "byte[]": // datos binarios
                                     if (u.Value.GetType().IsArray)
                                     {
-                                        cmd.Parameters.Add(u.Key, (MySqlDbType)753, ((byte[])u.Value).Length).Value = (byte[])u.Value;
+                                        cmd.Parameters.Add(u.Key, MySqlDbType.VarBinary, ((byte[])u.Value).Length).Value = (byte[])u.Value;
                                     }
                                     else
                                         cmd.Parameters.Add(u.Key, MySqlDbType.UByte).Value = (byte)u.Value;
