@@ -18,7 +18,7 @@ namespace talnoza.Data.MysqlAdapter
 
         public Engine Engine
         {
-            get { return (Engine)pEngine; }
+            get { return pEngine; }
         }
 
         public MySqlEngine DBEngine { get { return pEngine; } }
@@ -58,7 +58,7 @@ namespace talnoza.Data.MysqlAdapter
         {
             pSession = null;
 
-            pEngine = ((MySqlEngine)engine);
+            pEngine = (MySqlEngine)engine;
             pEngine.connection = new MySqlConnection();
 
 
@@ -181,9 +181,9 @@ namespace talnoza.Data.MysqlAdapter
             comm.Parameters.AddWithValue("@ip", ip);
             try
             {
-                int sys_pk = comm.ExecuteNonQuery();
+                int rows = comm.ExecuteNonQuery();
 
-                if (sys_pk < 1)
+                if (rows < 1)
                 {
                     pLastException.Exception = new Exception("No se logró iniciar sesión");
                     return false;

@@ -427,7 +427,7 @@ namespace talnoza.Data.MysqlAdapter
                         this.rollback();
                     return 0;
                 }
-                cmd.CommandText = "UPDATE " + tablename + " SET sys_lock=" + Convert.ToInt32(lockid).ToString() + " WHERE (sys_lock) IS NULL AND  sys_pk=" + sys_pk.ToString() + ";";
+                cmd.CommandText = "UPDATE " + tablename + " SET sys_lock=" + lockid.ToString() + " WHERE (sys_lock) IS NULL AND  sys_pk=" + sys_pk.ToString() + ";";
                 if (cmd.ExecuteNonQuery() != 1)
                 {
                     ThisAccess.LastException.Exception = new Exception("No se logró establecer el bloqueo en la fila solicitada");
@@ -442,7 +442,7 @@ namespace talnoza.Data.MysqlAdapter
                         this.rollback();
                         return 0;
                     }
-                return Convert.ToInt32(lockid);
+                return lockid;
             }
             catch (Exception ex)
             {
@@ -511,9 +511,8 @@ namespace talnoza.Data.MysqlAdapter
         /// <returns></returns>
         public bool checkLock(int lockid, string table)
         {
-            object resul;
-            MySqlCommand cmd = new MySqlCommand();
-            cmd = ThisAccess.DBEngine.commandFactory("SELECT sys_pk FROM sys_catalog WHERE objectname=@objectname;");
+            object lockPk;
+            MySqlCommand cmd = ThisAccess.DBEngine.commandFactory("SELECT sys_pk FROM sys_catalog WHERE objectname=@objectname;");
             cmd.Parameters.AddWithValue("@objectname", table);
             Object result = cmd.ExecuteScalar();
             if (result == null)
@@ -535,13 +534,13 @@ namespace talnoza.Data.MysqlAdapter
             cmd.Parameters.AddWithValue("@lockid", lockid);
             try
             {
-                resul = cmd.ExecuteScalar();
-                if (resul == null)
+                lockPk = cmd.ExecuteScalar();
+                if (lockPk == null)
                 {
                     ThisAccess.LastException.Exception = new Exception("No se encontró fila bloqueada para el id proporcionado");
                     return false;
                 }
-                if ((int)resul != lockid)
+                if ((int)lockPk != lockid)
                 {
                     ThisAccess.LastException.Exception = new Exception("El ID de bloqueo ha cambiado, la fila no puede ser modificada");
                     return false;
@@ -564,7 +563,7 @@ namespace talnoza.Data.MysqlAdapter
         /// </summary>
         /// <param name="cmd"></param>
         /// <returns></returns>
-        private string strUpdateListFieldVale(Entity entidad, MySqlCommand cmd)
+        private string strUpdateListFieldValue(Entity entidad, MySqlCommand cmd)
         {
             string sqlList = "sys_timestamp=NOW(), sys_recver=sys_recver+1";
             string sqlval = "";
@@ -798,7 +797,7 @@ namespace talnoza.Data.MysqlAdapter
             }
             else
             {
-                sql = "UPDATE " + entidad.table + " SET " + strUpdateListFieldVale(entidad, sqlCommand) +
+                sql = "UPDATE " + entidad.table + " SET " + strUpdateListFieldValue(entidad, sqlCommand) +
                 " WHERE sys_recver=" + entidad.sys_recver.ToString()+
                 " AND (sys_pk=" + entidad.sys_pk.ToString()+
                 " OR sys_guid=" + sqlValue(entidad.sys_guid) + ")";
@@ -814,18 +813,18 @@ namespace talnoza.Data.MysqlAdapter
                 if (entidad.LoadLevel == loadLevel.none)
                 {
                     sqlCommand.ExecuteNonQuery();
-                    Object itercher = sqlCommand.LastInsertedId;
-                    if (itercher == null)
+                    Object insertedId = sqlCommand.LastInsertedId;
+                    if (insertedId == null)
                     {
                         ThisAccess.LastException.Exception = new Exception("No fue posible guardar la entidad");
                         return false;
                     }
-                    if (Convert.ToInt32(itercher) < 1)
+                    if (Convert.ToInt32(insertedId) < 1)
                     {
                         ThisAccess.LastException.Exception = new Exception("No fue posible guardar la entidad");
                         return false;
                     }
-                    entidad.setControlFields(Convert.ToInt32(itercher), entidad.sys_guid, entidad.sys_dtcreated, entidad.sys_timestamp, 0, 0, false);
+                    entidad.setControlFields(Convert.ToInt32(insertedId), entidad.sys_guid, entidad.sys_dtcreated, entidad.sys_timestamp, 0, 0, false);
                     entidad.setLoadLevel(loadLevel.enough);
                 }
                 else
@@ -961,13 +960,13 @@ namespace talnoza.Data.MysqlAdapter
 
         private loadLevel sumLoadLevel(loadLevel current, int x)
         {
-            int sb = (int)current;
-            sb += x;
-            if(sb<0)
-                sb=0;
-            if(sb>5)
-                sb=5;
-            return (loadLevel)sb;
+            int level = (int)current;
+            level += x;
+            if(level<0)
+                level=0;
+            if(level>(int)loadLevel.total)
+                level=(int)loadLevel.total;
+            return (loadLevel)level;
         }
 
 
@@ -1083,7 +1082,7 @@ namespace talnoza.Data.MysqlAdapter
             DateTime dtCreated = DateTime.Now;
             DateTime timestamp = DateTime.Now;
             int _lock = 0;
-            int _record = 0;
+            int recver = 0;
             object colfield;
             bool _deleted=false;
             byte ctlfields = 0;
@@ -1095,7 +1094,7 @@ namespace talnoza.Data.MysqlAdapter
                 switch (fieldname.ToLower())
                 {
                     case "sys_pk":
-                        ownPk = (Int32)reader.GetInt32(i);
+                        ownPk = reader.GetInt32(i);
                         ctlfields += 1;
                         break;
                     case "sys_guid":
@@ -1111,7 +1110,7 @@ namespace talnoza.Data.MysqlAdapter
                         ctlfields += 1;
                         break;
                     case "sys_recver":
-                        _record = reader.IsDBNull(i) ? 0 : reader.GetInt32(i);
+                        recver = reader.IsDBNull(i) ? 0 : reader.GetInt32(i);
                         ctlfields += 1;
                         break;
                     case "sys_lock":
@@ -1142,12 +1141,12 @@ namespace talnoza.Data.MysqlAdapter
                                 case "string":
                                 case "text":
                                     colfield=entidad.addField(fieldTypes.str, fieldname, (bool)schemaTable.Rows[i]["AllowDBNull"], false, false);
-                                    ((stringFieldDef)(stringField)colfield).size=(int)schemaTable.Rows[i]["ColumnSize"];
+                                    ((stringField)colfield).size=(int)schemaTable.Rows[i]["ColumnSize"];
                                     break;
                                 case "blob":
                                 case "longblob":
                                     colfield=entidad.addField(fieldTypes.binary, fieldname, (bool)schemaTable.Rows[i]["AllowDBNull"], false, false);
-                                    ((binaryFieldDef)(binaryField)colfield).size=(int)schemaTable.Rows[i]["ColumnSize"];
+                                    ((binaryField)colfield).size=(int)schemaTable.Rows[i]["ColumnSize"];
                                     break;
                                 case  "smallint":
                                 case "int16":
@@ -1165,8 +1164,8 @@ namespace talnoza.Data.MysqlAdapter
                                 case "decimal":
                                 case "newdecimal":
                                     colfield=entidad.addField(fieldTypes.numeric, fieldname, (bool)schemaTable.Rows[i]["AllowDBNull"], false, false);
-                                    ((decimalFieldDef)(decimalField)colfield).precision=Convert.ToByte(schemaTable.Rows[i]["NumericPrecision"]);
-                                    ((decimalFieldDef)(decimalField)colfield).scale=Convert.ToByte(schemaTable.Rows[i]["NumericScale"]);
+                                    ((decimalField)colfield).precision=Convert.ToByte(schemaTable.Rows[i]["NumericPrecision"]);
+                                    ((decimalField)colfield).scale=Convert.ToByte(schemaTable.Rows[i]["NumericScale"]);
                                     break;
                                 case "bit":
                                     entidad.addField(fieldTypes.boolean, fieldname, (bool)schemaTable.Rows[i]["AllowDBNull"], false, false);
@@ -1196,8 +1195,8 @@ namespace talnoza.Data.MysqlAdapter
                                     break;
                                 case "numeric":
                                     colfield=entidad.addField(fieldTypes.numeric, fieldname, (bool)schemaTable.Rows[i]["AllowDBNull"], false, false);
-                                    ((decimalFieldDef)(decimalField)colfield).precision=Convert.ToByte(schemaTable.Rows[i]["NumericPrecision"]);
-                                    ((decimalFieldDef)(decimalField)colfield).scale=Convert.ToByte(schemaTable.Rows[i]["NumericScale"]);
+                                    ((decimalField)colfield).precision=Convert.ToByte(schemaTable.Rows[i]["NumericPrecision"]);
+                                    ((decimalField)colfield).scale=Convert.ToByte(schemaTable.Rows[i]["NumericScale"]);
                                     break;
                                 case "byte":
                                 case "tinyint":
@@ -1299,7 +1298,7 @@ namespace talnoza.Data.MysqlAdapter
                         break;
                 }
             }
-            entidad.setControlFields(ownPk, ownguid, dtCreated, timestamp, _record, _lock, _deleted);
+            entidad.setControlFields(ownPk, ownguid, dtCreated, timestamp, recver, _lock, _deleted);
             entidad.setIsdirty(false);
             if (ctlfields < 7)
                 entidad.setLoadLevel(loadLevel.basic);
