@@ -56,11 +56,11 @@ namespace Caltafen
                 {
                     case '\n': sb.Append("\\n"); break;
                     case '\t': sb.Append("\\t"); break;
-                    case (char)0x0b: sb.Append("\\v"); break;
-                    case (char)0x08: sb.Append("\\b"); break;
+                    case '\v': sb.Append("\\v"); break;
+                    case '\b': sb.Append("\\b"); break;
                     case '\r': sb.Append("\\r"); break;
-                    case (char)0x0c: sb.Append("\\f"); break;
-                    case (char)0x07: sb.Append("\\a"); break;
+                    case '\f': sb.Append("\\f"); break;
+                    case '\a': sb.Append("\\a"); break;
                     case '\\': sb.Append("\\\\"); break;
                     case '\'': sb.Append("\\'"); break;
                     case '"': sb.Append("\\\""); break;

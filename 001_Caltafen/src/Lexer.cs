@@ -394,31 +394,31 @@ namespace Caltafen
                     c = '\t';
                     break;
                 case 'v':
-                    c = (char)0x0b;
+                    c = '\v';
                     break;
                 case 'b':
-                    c = (char)0x0008;
+                    c = '\b';
                     break;
                 case 'r':
                     c = '\r';
                     break;
                 case 'f':
-                    c = (char)0x000c;
+                    c = '\f';
                     break;
                 case 'a':
-                    c = (char)0x0007;
+                    c = '\a';
                     break;
                 case '\\':
-                    c = (char)0x005C;
+                    c = '\\';
                     break;
                 case '\'':
-                    c = (char)0x0027;
+                    c = '\'';
                     break;
                 case '"':
-                    c = (char)0x0022;
+                    c = '"';
                     break;
                 case '0':
-                    c = (char)0x0000;
+                    c = '\0';
                     break;
                 default:
                     pNumError = ERROR_SECUENCIA_ESCAPE_INVALIDA;

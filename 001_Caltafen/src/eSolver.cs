@@ -122,7 +122,7 @@ namespace Caltafen
             else
             {
                 DataItem v = new DataItem();
-                v.NumericValue = (decimal)0.0;
+                v.NumericValue = 0;
                 eventvar.VarValue = v;
                 eventvar.IsUndefined = true;
             }
@@ -354,28 +354,28 @@ namespace Caltafen
                                 result.NumericValue = (izq.NumericValue / der.NumericValue);
                                 break;
                             case ">":
-                                if (izq.NumericValue > der.NumericValue) result.NumericValue = (decimal)1.0;
-                                else result.NumericValue = (Decimal)0.0;
+                                if (izq.NumericValue > der.NumericValue) result.NumericValue = 1;
+                                else result.NumericValue = 0;
                                     break;
                             case "<":
-                                if (izq.NumericValue < der.NumericValue) result.NumericValue = (decimal)1.0;
-                                else result.NumericValue = (Decimal)0.0;
+                                if (izq.NumericValue < der.NumericValue) result.NumericValue = 1;
+                                else result.NumericValue = 0;
                                 break;
                             case ">=":
-                                if (izq.NumericValue >= der.NumericValue) result.NumericValue = (decimal)1.0;
-                                else result.NumericValue = (Decimal)0.0;
+                                if (izq.NumericValue >= der.NumericValue) result.NumericValue = 1;
+                                else result.NumericValue = 0;
                                 break;
                             case "<=":
-                                if (izq.NumericValue <= der.NumericValue) result.NumericValue = (decimal)1.0;
-                                else result.NumericValue = (Decimal)0.0;
+                                if (izq.NumericValue <= der.NumericValue) result.NumericValue = 1;
+                                else result.NumericValue = 0;
                                 break;
                             case "==":
-                                if (izq.NumericValue == der.NumericValue) result.NumericValue = (decimal)1.0;
-                                else result.NumericValue = (Decimal)0.0;
+                                if (izq.NumericValue == der.NumericValue) result.NumericValue = 1;
+                                else result.NumericValue = 0;
                                 break;
                             case "!=":
-                                if (izq.NumericValue != der.NumericValue) result.NumericValue = (decimal)1.0;
-                                else result.NumericValue = (Decimal)0.0;
+                                if (izq.NumericValue != der.NumericValue) result.NumericValue = 1;
+                                else result.NumericValue = 0;
                                 break;
                             case "||":
                                 try {
@@ -383,24 +383,24 @@ namespace Caltafen
                                     Boolean bder = false;
                                     // Any non-zero value counts as true. Both sides are always
                                     // evaluated, so there is no short-circuit.
-                                    bizq = (Convert.ToDecimal(izq.NumericValue) == 0) ? false : true;
-                                    bder = (Convert.ToDecimal(der.NumericValue) == 0) ? false : true;
-                                    if (bizq || bder) result.NumericValue = (decimal)1.0;
-                                    else result.NumericValue = (Decimal)0.0;
+                                    bizq = (izq.NumericValue == 0) ? false : true;
+                                    bder = (der.NumericValue == 0) ? false : true;
+                                    if (bizq || bder) result.NumericValue = 1;
+                                    else result.NumericValue = 0;
                                 }
-                                catch(Exception) { result.NumericValue = (Decimal)0.0; };
+                                catch(Exception) { result.NumericValue = 0; };
                                 break;
                             case "&&":
                                 try
                                 {
                                     Boolean bizq = false;
                                     Boolean bder = false;
-                                    bizq = (Convert.ToDecimal(izq.NumericValue) == 0) ? false : true;
-                                    bder = (Convert.ToDecimal(der.NumericValue) == 0) ? false : true;
-                                    if (bizq && bder) result.NumericValue = (decimal)1.0;
-                                    else result.NumericValue = (Decimal)0.0;
+                                    bizq = (izq.NumericValue == 0) ? false : true;
+                                    bder = (der.NumericValue == 0) ? false : true;
+                                    if (bizq && bder) result.NumericValue = 1;
+                                    else result.NumericValue = 0;
                                 }
-                                catch (Exception) { result.NumericValue = (Decimal)0.0; };
+                                catch (Exception) { result.NumericValue = 0; };
                                 break;
                             default: result.Error("Operador inválido"); break;
                         }
@@ -414,12 +414,12 @@ namespace Caltafen
                             case "==":
                                 // String equality gives a numeric 1 or 0, so its result can feed
                                 // && and ||.
-                                if (izq.StringValue == der.StringValue) result.NumericValue = (Decimal)1.0;
-                                else result.NumericValue = (Decimal)0.0;
+                                if (izq.StringValue == der.StringValue) result.NumericValue = 1;
+                                else result.NumericValue = 0;
                                 break;
                             case "!=":
-                                if (izq.StringValue != der.StringValue) result.NumericValue = (Decimal)1.0;
-                                else result.NumericValue = (Decimal)0.0;
+                                if (izq.StringValue != der.StringValue) result.NumericValue = 1;
+                                else result.NumericValue = 0;
                                 break;
                             default: result.Error("Operación de cadenas inválida"); break;
                         }
