@@ -90,7 +90,7 @@ namespace Caltafen
     /// <summary>
     /// RegExpr is pinned to 99 and the other members count up from 0 in declaration order.
     /// </summary>
-    enum typeOfpttTokens
+    enum typeOfPatternTokens
     {
         Identifier,
         ReservedWord,

@@ -7,18 +7,18 @@ namespace Caltafen
     /// One element of a syntax pattern: its kind, and either the literal text to match or the name
     /// to capture under.
     /// </summary>
-    internal class pttToken
+    internal class patternToken
     {
         /// <summary>
         /// Indicates the token type
         /// </summary>
-        public typeOfpttTokens Type { get; set; }
+        public typeOfPatternTokens Type { get; set; }
         /// <summary>
         /// Indicates the fixed value to be compared
         /// </summary>
         public string Fixed { get; set; }
 
-        public pttToken()
+        public patternToken()
         {
 
         }
@@ -540,7 +540,7 @@ namespace Caltafen
         /// <summary>
         /// Sets a list of tokens that defines this pattern
         /// </summary>
-        public List<pttToken> Tokens { get; set; }
+        public List<patternToken> Tokens { get; set; }
         /// <summary>
         /// Gets a list of defines required to build the resulting document
         /// </summary>
@@ -561,11 +561,11 @@ namespace Caltafen
             lex.Expression = expr;
             // Tokens returns null on a lexer error, and the foreach below would then throw.
             IList<TokenNode> nodes = lex.Tokens();
-            Tokens = new List<pttToken>();
-            pttToken prev = null;
+            Tokens = new List<patternToken>();
+            patternToken prev = null;
             foreach (TokenNode node in nodes)
             {
-                pttToken t = new pttToken();
+                patternToken t = new patternToken();
                 switch (node.Type)
                 {
                     case TypeOfTokens.Cadena:
@@ -577,43 +577,43 @@ namespace Caltafen
                         switch (node.Token.Trim()[0])
                         {
                             case '$':
-                                t.Type = typeOfpttTokens.Identifier;
+                                t.Type = typeOfPatternTokens.Identifier;
                                 t.Fixed = node.Token.Trim().Substring(1);
                                 break;
                             case '&':
-                                t.Type = typeOfpttTokens.Expression;
+                                t.Type = typeOfPatternTokens.Expression;
                                 t.Fixed = node.Token.Trim().Substring(1);
                                 break;
                             case '%':
-                                t.Type = typeOfpttTokens.Definer;
+                                t.Type = typeOfPatternTokens.Definer;
                                 t.Fixed = node.Token.Trim().Substring(1);
                                 break;
                             case '@':
-                                t.Type = typeOfpttTokens.String;
+                                t.Type = typeOfPatternTokens.String;
                                 t.Fixed = node.Token.Trim().Substring(1);
                                 break;
                             case '#':
-                                t.Type = typeOfpttTokens.Number;
+                                t.Type = typeOfPatternTokens.Number;
                                 t.Fixed = node.Token.Trim().Substring(1);
                                 break;
                             case '*':
-                                t.Type = typeOfpttTokens.Mix;
+                                t.Type = typeOfPatternTokens.Mix;
                                 t.Fixed = node.Token.Trim().Substring(1);
                                 break;
                             default:
                                 // A quoted string with no prefix is taken as an expression
                                 // captured under its whole trimmed text.
-                                t.Type = typeOfpttTokens.Expression;
+                                t.Type = typeOfPatternTokens.Expression;
                                 t.Fixed = node.Token.Trim();
                                 break;
                         }
                         break;
                     case TypeOfTokens.Identificador:
-                        t.Type = typeOfpttTokens.ReservedWord;
+                        t.Type = typeOfPatternTokens.ReservedWord;
                         t.Fixed = node.Token;
                         break;
                     case TypeOfTokens.Operador:
-                        t.Type = typeOfpttTokens.Operator;
+                        t.Type = typeOfPatternTokens.Operator;
                         t.Fixed = node.Token;
                         break;
                     default:
@@ -623,11 +623,11 @@ namespace Caltafen
                 // followed by another expression, an identifier or a reserved word.
                 if(prev!=null)
                 {
-                    if (t.Type == typeOfpttTokens.Expression && prev.Type == typeOfpttTokens.Expression)
+                    if (t.Type == typeOfPatternTokens.Expression && prev.Type == typeOfPatternTokens.Expression)
                         throw new Exception("No puede indicarse un patrón de sintaxis con dos secuencias de expresiones consecutivas");
-                    if (t.Type == typeOfpttTokens.Identifier && prev.Type == typeOfpttTokens.Expression)
+                    if (t.Type == typeOfPatternTokens.Identifier && prev.Type == typeOfPatternTokens.Expression)
                         throw new Exception("No puede indicarse un patrón de sintaxis con un identificador siguiendo a una expresión");
-                    if (t.Type == typeOfpttTokens.ReservedWord && prev.Type == typeOfpttTokens.Expression)
+                    if (t.Type == typeOfPatternTokens.ReservedWord && prev.Type == typeOfPatternTokens.Expression)
                         throw new Exception("No puede indicarse un patrón de sintaxis con una palabra reservada siguiendo a una expresión");
                 }
                 Tokens.Add(t);
@@ -696,28 +696,27 @@ namespace Caltafen
             if (codeLine.Count < Tokens.Count)
                 return null;
 
-            List<TokenNode> lexps = new List<TokenNode>();
-            Dictionary<string, string> ttypes = new Dictionary<string, string>();
+            Dictionary<string, string> captures = new Dictionary<string, string>();
             for (int ii = 0; ii < Tokens.Count; ii++)
             {
-                pttToken pt = Tokens[ii];
+                patternToken pt = Tokens[ii];
                 string str = "";
 
                 if (i> (codeLine.Count - 1))
                     return null;
                 switch (pt.Type)
                 {
-                    case typeOfpttTokens.ReservedWord:
+                    case typeOfPatternTokens.ReservedWord:
                         if (codeLine[i].Token != pt.Fixed)
                             return null;
                         break;
-                    case typeOfpttTokens.Identifier:
+                    case typeOfPatternTokens.Identifier:
                         if (codeLine[i].Type != TypeOfTokens.Identificador)
                             return null;
                         // Dictionary.Add throws if a capture name appears twice in the pattern.
-                        ttypes.Add(pt.Fixed, codeLine[i].Token);
+                        captures.Add(pt.Fixed, codeLine[i].Token);
                         break;
-                    case typeOfpttTokens.Definer:
+                    case typeOfPatternTokens.Definer:
                         if (codeLine[i].Type != TypeOfTokens.Identificador)
                             return null;
                         // Without defines set, a Definer element never matches.
@@ -727,33 +726,33 @@ namespace Caltafen
                         // matching altogether.
                         if (!defines.ContainsKey(codeLine[i].Token))
                             throw new Exception("No se ha definido el identificador " + codeLine[i].Token + ". Use una sentencia #def previa para especificarlo");
-                        ttypes.Add(pt.Fixed, defines[codeLine[i].Token].text);
+                        captures.Add(pt.Fixed, defines[codeLine[i].Token].text);
                         break;
-                    case typeOfpttTokens.Number:
+                    case typeOfPatternTokens.Number:
                         if (codeLine[i].Type != TypeOfTokens.Numero)
                             return null;
-                        ttypes.Add(pt.Fixed, codeLine[i].Token);
+                        captures.Add(pt.Fixed, codeLine[i].Token);
                         break;
-                    case typeOfpttTokens.Mix:
+                    case typeOfPatternTokens.Mix:
                         if (!(codeLine[i].Type == TypeOfTokens.Numero || codeLine[i].Type == TypeOfTokens.Cadena || codeLine[i].Type == TypeOfTokens.Identificador))
                             return null;
-                        ttypes.Add(pt.Fixed, codeLine[i].Token);
+                        captures.Add(pt.Fixed, codeLine[i].Token);
                         break;
-                    case typeOfpttTokens.String:
+                    case typeOfPatternTokens.String:
                         if (codeLine[i].Type != TypeOfTokens.Cadena)
                             return null;
-                        ttypes.Add(pt.Fixed, codeLine[i].Token);
+                        captures.Add(pt.Fixed, codeLine[i].Token);
                         break;
-                    case typeOfpttTokens.Operator:
+                    case typeOfPatternTokens.Operator:
                         if (codeLine[i].Token != pt.Fixed)
                             return null;
                         break;
-                    case typeOfpttTokens.Expression:
+                    case typeOfPatternTokens.Expression:
                         if (ii == (Tokens.Count - 1))
                             str = getExpr(codeLine, "", i, out i);
                         else
                             str = getExpr(codeLine, Tokens[ii + 1].Fixed, i, out i);
-                        ttypes.Add(pt.Fixed, str);
+                        captures.Add(pt.Fixed, str);
                         break;
                 }
                 i++;
@@ -761,7 +760,7 @@ namespace Caltafen
             // The whole line must be used up; any tokens left over mean no match.
             if (i < codeLine.Count)
                 return null;
-            return ttypes;
+            return captures;
         }
     }
 }
