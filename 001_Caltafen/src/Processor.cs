@@ -130,8 +130,8 @@ namespace Caltafen
             }
             // Values are blanked after the loop because changing the dictionary while enumerating
             // it throws.
-            foreach (var itemXS in delete_entries)           
-                map[itemXS] = "";
+            foreach (var key in delete_entries)
+                map[key] = "";
         }
 
         public void ApplySourceObject(SourceObject source, Dictionary<string, string> map, ref string code)
@@ -280,10 +280,7 @@ namespace Caltafen
                                                 codeInstancia = eventProcessorArgs.Code;
                                             else
                                                 codeInstancia += eventProcessorArgs.Code;
-                                                // Despite the indentation, this runs for every child
-                                                // that is not skipped, whatever the After handler
-                                                // returned.
-                                                codeTmp = codeTmp + "\r\n" + codeInstancia;
+                                        codeTmp = codeTmp + "\r\n" + codeInstancia;
                                     }
                                 }
                                 code = code.Replace(pair.Key, codeTmp);
@@ -371,12 +368,6 @@ namespace Caltafen
                                             {
                                                 if (item.Value.Properties.ContainsKey(sp[2])) txt = item.Value.Properties[sp[2]];
                                             }
-                                            else
-                                            {
-                                            }
-                                        else
-                                        {
-                                        }
                                         break;
                                     case 4:
                                         if (item.Value.Properties.ContainsKey("@@_name"))
@@ -388,18 +379,7 @@ namespace Caltafen
                                                     {
                                                         if (item.Value.Properties.ContainsKey(sp[3])) txt = item.Value.Properties[sp[3]];
                                                     }
-                                                    else
-                                                    {
-                                                    }
-                                                else
-                                                {
-                                                }
                                             }
-                                            else {/*SP[0] != name ==>ignora */}
-
-                                        }
-                                        else
-                                        {
                                         }
                                         break;
                                 }
