@@ -200,7 +200,7 @@ namespace Caltafen
                 {
                     context.SetObjectVar(createdVar.Name);
                     context.CleanObjects();
-                    context.TrunckObjectsTable();
+                    context.TruncateObjectsTable();
                 }
                 else
                 {
@@ -285,7 +285,7 @@ namespace Caltafen
                     {
                         context.SetObjectVar(funcVar.Name);
                         context.CleanObjects();
-                        context.TrunckObjectsTable();
+                        context.TruncateObjectsTable();
                     }
                     else
                     {
@@ -578,14 +578,14 @@ namespace Caltafen
                 {
                     context.SetObjectVar(createVar.Name);
                     context.CleanObjects();
-                    context.TrunckObjectsTable();
+                    context.TruncateObjectsTable();
                 }
                 else
                 {
                     if (formerObjSize < context.ObjectsTable.Count)
                     {
                         context.CleanObjects();
-                        context.TrunckObjectsTable();
+                        context.TruncateObjectsTable();
                     }
                 }
 
@@ -726,7 +726,7 @@ namespace Caltafen
                 memberName = context.Eval(element.Attributes["key-var"]).StringValue.Trim().Trim('/').Trim(); else
                 memberName = element.Attributes["key"].Trim().Trim('/').Trim();
 
-            DataItem itm = context.Eval(element.Attributes["expression"]); ;
+            DataItem itm = context.Eval(element.Attributes["expression"]);
             // A trailing '*' means the expression yields an object table index and the member
             // stores that object itself; an empty key here throws an index error.
             char autoref = memberName[memberName.Length - 1];

@@ -120,14 +120,13 @@ namespace Caltafen
         public ContextBlock(bool noinit)
         {
             InterpreterEngine = new Engine();
-            InterpreterEngine = new Engine();
             InterpreterEngine.UsarEscapeEstiloC = true;
             InterpreterEngine.UsarSimpleYDobleComilla = true;
 
             if (!noinit)
                 init();
             else
-                init2();
+                initStacks();
         }
 
         public ContextBlock(Engine engine)
@@ -148,7 +147,7 @@ namespace Caltafen
         /// <summary>
         /// The sub-context gets its own local variables but shares the object table, globals,
         /// function tables, exception stack and in-use counts by reference, so changes in either
-        /// context are seen by both. It is built with init2 only, so init never overwrites
+        /// context are seen by both. It is built with initStacks only, so init never overwrites
         /// FirstContext or the shared tables.
         /// </summary>
         public ContextBlock CreateSubContext()
@@ -291,7 +290,7 @@ namespace Caltafen
 
         /// <summary>
         /// Indices are never reused; each store appends, so the index stays valid until
-        /// TrunckObjectsTable cuts the tail.
+        /// TruncateObjectsTable cuts the tail.
         /// </summary>
         public int StoreObject(object obj)
         {
@@ -364,7 +363,7 @@ namespace Caltafen
             if (prop == null) throw new Exception("No existe la propiedad '" + propertyName + "'");
             MethodInfo m = prop.GetSetMethod();
             if (m == null) throw new Exception("No se puede obtener el setter de la propiedad '" + propertyName + "'");
-            var result = m.Invoke(obj, new object[] { valueToSet });
+            m.Invoke(obj, new object[] { valueToSet });
 
         }
         /// <summary>
@@ -792,8 +791,7 @@ namespace Caltafen
         internal Dictionary<String, Element> Functions { get; set; }
         /// <summary>
         /// Setting the engine attaches this context's handlers. Setting it again attaches more
-        /// handlers without detaching the old ones, and the duplicate constructor line attaches to
-        /// two engines.
+        /// handlers without detaching the old ones.
         /// </summary>
         internal Engine InterpreterEngine { get { return _interprete; } 
             set { _interprete = value;
@@ -913,7 +911,7 @@ namespace Caltafen
         /// Only trailing slots past the highest index in use are removed, so lower indices never
         /// shift. With nothing in use, nothing is removed.
         /// </summary>
-        internal void TrunckObjectsTable()
+        internal void TruncateObjectsTable()
         {
             //eliminar los objetos no utilizados que están al final
             if (ObjectsInUse.Count < 1) return;
@@ -932,7 +930,7 @@ namespace Caltafen
                 if (item.Value.IsReference) UnsetObjectVar(item.Key);
             }
         }
-        private void init2()
+        private void initStacks()
         {
             RecordDefinitions = new Stack<IDictionary<string, object>>();
             ConditionalStack = new Stack<ConditionalLayer>();
@@ -968,7 +966,7 @@ namespace Caltafen
    
             FirstContext = this;
 
-            init2();
+            initStacks();
         }
         /// <summary>
         /// Engine errors come out as exceptions, so callers never see an error item.

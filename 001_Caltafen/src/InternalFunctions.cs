@@ -162,7 +162,7 @@ namespace Caltafen
                 throw new Exception("Referencia a objeto fuera del intervalo de la tabla");
             }
             // The slot is nulled before the use count drops, so CleanObjects and
-            // TrunckObjectsTable below see the slot already empty. The use count never goes below
+            // TruncateObjectsTable below see the slot already empty. The use count never goes below
             // zero.
             context.ObjectsTable[index] = null; // Sacarlo de la tabla
             if (context.ObjectsInUse.ContainsKey(index))
@@ -170,7 +170,7 @@ namespace Caltafen
             context.CleanObjects();
             // Trimming runs after cleaning, so trailing slots freed by CleanObjects can also be
             // removed. Indexes of earlier slots are not moved by this call.
-            context.TrunckObjectsTable();
+            context.TruncateObjectsTable();
             return 0;
         }
 
@@ -363,7 +363,7 @@ namespace Caltafen
         /// </summary>
         public static decimal _net_load_assembly(ContextBlock context,string fileorfullname)
         {
-            Assembly ass = null;
+            Assembly assembly = null;
             // A string containing "PublicKeyToken" is treated as a full assembly name and loaded
             // by identity. Anything else is treated as a file path.
             if (fileorfullname.IndexOf("PublicKeyToken") < 0)
@@ -377,16 +377,16 @@ namespace Caltafen
                     fpath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
                     fileorfullname = Path.Combine(fpath, Path.GetFileName(fileorfullname));
                 }
-                ass = Assembly.LoadFile(fileorfullname);
+                assembly = Assembly.LoadFile(fileorfullname);
             }
             else
             {
-                ass = Assembly.Load(fileorfullname);
+                assembly = Assembly.Load(fileorfullname);
             }
-            if (ass == null) throw new Exception("No se pudo cargar el ensamblado");
+            if (assembly == null) throw new Exception("No se pudo cargar el ensamblado");
             // The loaded assembly is stored in the object table. The returned number is its
             // reference, to be passed to _net_map_function, _new or _gettype.
-            return context.CreateObject(ass);
+            return context.CreateObject(assembly);
         }
 
         /// <summary>
@@ -394,17 +394,17 @@ namespace Caltafen
         /// </summary>
         public static decimal _net_map_function(ContextBlock context, decimal ref_assembly, string typefullname, string methodname, string funcname, string arguments, string returnType)
         {
-            // Only the upper bound is checked. A negative ref_assembly is allowed and leaves ass
+            // Only the upper bound is checked. A negative ref_assembly is allowed and leaves assembly
             // null, which maps a function with no specific assembly.
             if (ref_assembly > context.ObjectsTable.Count - 1)  throw new Exception("Variable de referencia de objeto con indice inválido");
-            Assembly ass = null;
+            Assembly assembly = null;
             if (Convert.ToInt32(ref_assembly) >= 0)
             {
                 try
                 {
                     // A cast failure is reported as "not an assembly". A null slot casts without
-                    // error and still leaves ass null.
-                    ass = (Assembly)context.ObjectsTable[Convert.ToInt32(ref_assembly)];
+                    // error and still leaves assembly null.
+                    assembly = (Assembly)context.ObjectsTable[Convert.ToInt32(ref_assembly)];
                 }
                 catch (Exception)
                 {

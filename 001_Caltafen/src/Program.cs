@@ -21,24 +21,22 @@ namespace Caltafen
         {
             // The static flag keeps the resolver from being attached more than once across the
             // entry points.
-            if (!assembly_loader_event_hanlder_defined)
+            if (!assembly_loader_event_handler_defined)
             {
                 AssemblyLoadContext.Default.Resolving += Default_Resolving;
-                assembly_loader_event_hanlder_defined = true;
+                assembly_loader_event_handler_defined = true;
             }
-            string Result = "";
             Document Doc = new Document();
             if (settings == null) settings = new Settings();
             Doc.Load(code);
             if (!settings.JustParse) Doc = Doc.Perform(GlobalVarId, Data);            
-            Result = Doc.GetXml();
-            return Result;
+            return Doc.GetXml();
         } 
         public static string Run(string file, string GlobalVarId, object Data) {
-            if (!assembly_loader_event_hanlder_defined)
+            if (!assembly_loader_event_handler_defined)
             {
                 AssemblyLoadContext.Default.Resolving += Default_Resolving;
-                assembly_loader_event_hanlder_defined = true;
+                assembly_loader_event_handler_defined = true;
             }
             string Result = "";
             Document Doc = new Document();
@@ -59,10 +57,10 @@ namespace Caltafen
         }
         public static void Run(string[] args)
         {
-            if (!assembly_loader_event_hanlder_defined)
+            if (!assembly_loader_event_handler_defined)
             {
                 AssemblyLoadContext.Default.Resolving += Default_Resolving;
-                assembly_loader_event_hanlder_defined = true;
+                assembly_loader_event_handler_defined = true;
             }
             try
             {
@@ -158,16 +156,16 @@ namespace Caltafen
         public static Settings settings = null;
         static void Main(string[] args)
         {
-            if (!assembly_loader_event_hanlder_defined)
+            if (!assembly_loader_event_handler_defined)
             {
                 AssemblyLoadContext.Default.Resolving += Default_Resolving;
-                assembly_loader_event_hanlder_defined = true;
+                assembly_loader_event_handler_defined = true;
             }
             Run(args);
             // The exit code is always 0, even after an error.
             Environment.Exit(0);
         }
-        static bool assembly_loader_event_hanlder_defined = false;
+        static bool assembly_loader_event_handler_defined = false;
         /// <summary>
         /// Unresolved assemblies are loaded from the executing assembly's folder as name plus
         /// ".dll".

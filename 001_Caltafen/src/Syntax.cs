@@ -466,7 +466,7 @@ namespace Caltafen
         /// </summary>
         Element crearElementoXPatron(string name, Dictionary<string,string> d, int position, sentence_def def)
         {
-            Element nodo = (Element)Document.NewElementTyped(defines[name].text);
+            Element nodo = Document.NewElementTyped(defines[name].text);
             add_variables(nodo);
             nodo.Perform = Perform;
             nodo.SourceCodePosition = position;
@@ -988,8 +988,8 @@ namespace Caltafen
 
                 
 
-                // The else binds to the inner if, so the delimiter is consumed only when delimiter
-                // is null. With a delimiter, anything other than it after an item raises 108.
+                // The else binds to the inner if: a delimiter after an item is consumed, and anything
+                // else after it raises 108.
                 if (delimiter != null) if (! isToken(tokens[idx2],delimiter)) Error(108);
                 else
                 {
