@@ -25,7 +25,7 @@ namespace Caltafen.Tests
             return Path.Combine(Root, part, "bin", config, "net10.0", name);
         }
 
-        public static string Caltafen => Exe("001_Caltafen", "Caltafen");
+        public static string Caltafen => Exe("Caltafen", "Caltafen");
         public static string Dkl => Exe("dkl", "dkl");
 
         public static string Folder()
