@@ -22,7 +22,7 @@ namespace Caltafen.Tests
 ";
 
         [Fact]
-        public void J2_RunOptions()
+        public void RunOptions()
         {
             var parsed = Run.Script(Demo, "-parse", "-hide-log");
             Assert.Contains("<dkli-let var=\"n\" expression=\"6*7\" />", parsed);
@@ -42,7 +42,7 @@ namespace Caltafen.Tests
         }
 
         [Fact]
-        public void J2_ErrorsArePrintedUnlessHidden()
+        public void ErrorsArePrintedUnlessHidden()
         {
             Assert.Contains("Tipos no coinciden", Run.Script("r { #!\nlet x = \"a\" + 1\n#$\n}", "-hide-log"));
             Assert.DoesNotContain("Tipos", Run.Script("r { #!\nlet x = \"a\" + 1\n#$\n}", "-hide-log", "-hide-critical"));
@@ -54,7 +54,7 @@ namespace Caltafen.Tests
         }
 
         [Fact]
-        public void J3_DependencyScan()
+        public void DependencyScan()
         {
             var output = Run.Script("#include \"missing.dkl\"\nr { a(x=\"1\") }", "-deps");
             Assert.Contains("##Includes", output);
@@ -74,7 +74,7 @@ namespace Caltafen.Tests
         }
 
         [Fact]
-        public void J4_StepByStepDebugger()
+        public void StepByStepDebugger()
         {
             var folder = Run.Folder();
             File.WriteAllText(Path.Combine(folder, "prog.dkl"), Run.Header + Demo);
@@ -87,7 +87,7 @@ namespace Caltafen.Tests
         }
 
         [Fact]
-        public void J5_AutorunBesideTheProgram()
+        public void AutorunBesideTheProgram()
         {
             var folder = Run.Folder();
             var prog = Path.Combine(folder, "prog.dkl");
@@ -103,7 +103,7 @@ namespace Caltafen.Tests
         }
 
         [Fact]
-        public void J6_Sentences()
+        public void Sentences()
         {
             var output = Run.Script(@"#def show(expression) ""dkli-call""
 #pattern show ""show ( '&expression' )""
@@ -159,7 +159,7 @@ doc
         }
 
         [Fact]
-        public void J6_GoPastesItsBodyWithTheExposedVariables()
+        public void GoPastesItsBodyWithTheExposedVariables()
         {
             var output = Run.Script(@"#def that ""dkli-that""
 #pattern that ""that""
@@ -204,7 +204,7 @@ doc
         }
 
         [Fact]
-        public void J6_Directives()
+        public void Directives()
         {
             var folder = Run.Folder();
             Directory.CreateDirectory(Path.Combine(folder, "lib", "sub"));
@@ -216,7 +216,7 @@ doc
         }
 
         [Fact]
-        public void J7_BuiltInFunctions()
+        public void BuiltInFunctions()
         {
             var output = Run.ScriptWithInput("Ana\nrest\n", @"r
 {
@@ -268,7 +268,7 @@ doc
         }
 
         [Fact]
-        public void J7_FxmlTakesOutputOfTheCurrentElement()
+        public void FxmlTakesOutputOfTheCurrentElement()
         {
             var output = Run.Script("r\n{\n box\n {\n  inner(a=\"1\")\n  #!\n  let x = fxml()\n  #$\n  got(x=\"#<x>\")\n }\n}", "-hide-log");
             Assert.Contains("<got x=\"&lt;inner a=&quot;1&quot; /&gt;\" />", output);
@@ -277,7 +277,7 @@ doc
         }
 
         [Fact]
-        public void J8_DotNetInterop()
+        public void DotNetInterop()
         {
             var output = Run.Script(@"r
 {
@@ -301,7 +301,7 @@ doc
         }
 
         [Fact]
-        public void J9_Templates()
+        public void Templates()
         {
             var folder = Run.Folder();
             File.WriteAllText(Path.Combine(folder, "model.dkl"), "#set \"dklgt/main-template\" \"main.tpl\"\n#set \"dklgt/lang\" \"es\"\nclasses(ns=\"Demo\")\n{\n class(name=\"Alpha\" kind=\"a\")\n class(name=\"Beta\" kind=\"b\")\n}\n");

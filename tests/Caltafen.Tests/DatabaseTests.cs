@@ -47,7 +47,7 @@ namespace Caltafen.Tests
         }
 
         [Fact]
-        public void J17_RepositoryThroughAScript()
+        public void RepositoryThroughAScript()
         {
             var output = Run.DklScript(@"r
 {
@@ -94,7 +94,7 @@ namespace Caltafen.Tests
         }
 
         [Fact]
-        public void J18_J23_ExampleThroughDkl()
+        public void ExampleThroughDkl()
         {
             var folder = Run.Folder();
             File.Copy(Path.Combine(Run.Root, "examples", "database.dkl"), Path.Combine(folder, "database.dkl"));

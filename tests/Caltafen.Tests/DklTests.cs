@@ -15,7 +15,7 @@ namespace Caltafen.Tests
     public class DklTests
     {
         [Fact]
-        public void J10_UsageWithoutArguments()
+        public void UsageWithoutArguments()
         {
             var output = Run.Program(Run.Dkl, Run.Folder(), null);
             Assert.Contains("Debe indicar al menos un argumento en la línea de comando.", output);
@@ -23,7 +23,7 @@ namespace Caltafen.Tests
         }
 
         [Fact]
-        public void J1_RunsScriptPrintsOutputThenDocumentWithLog()
+        public void RunsScriptPrintsOutputThenDocumentWithLog()
         {
             var output = Run.DklScript("page { #!\nlet n = 6 * 7\ncall print(\"hola\")\n#$\nanswer(value=\"#<n>\" double=\"#<n*2>\") }", "-id:dk1");
             Assert.Contains("ID de ejecución: dk1", output);
@@ -33,7 +33,7 @@ namespace Caltafen.Tests
         }
 
         [Fact]
-        public void J11_ShowsNoLicenceWithoutOne()
+        public void ShowsNoLicenceWithoutOne()
         {
             var folder = Run.Folder();
             Assert.Contains("Ninguna licencia instalada.", Run.Program(Run.Dkl, folder, null, "-license"));
@@ -42,7 +42,7 @@ namespace Caltafen.Tests
         }
 
         [Fact]
-        public void J12_WritesALicenceThatReadsBackWithItsKey()
+        public void WritesALicenceThatReadsBackWithItsKey()
         {
             var folder = Run.Folder();
             File.WriteAllText(Path.Combine(folder, "data.txt"), "owner_name=Test Owner;hosts=*.example.test;license=LIC7");
@@ -67,7 +67,7 @@ namespace Caltafen.Tests
         }
 
         [Fact]
-        public void J15_SerializeThroughAScript()
+        public void SerializeThroughAScript()
         {
             var output = Run.DklScript(@"root
 {
@@ -103,7 +103,7 @@ namespace Caltafen.Tests
         }
 
         [Fact]
-        public void J13_FastCgiServer()
+        public void FastCgiServer()
         {
             var folder = Run.Folder();
             int port;

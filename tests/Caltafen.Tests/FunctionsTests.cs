@@ -14,7 +14,7 @@ namespace Caltafen.Tests
     public class FunctionsTests
     {
         [Fact]
-        public void J14_ExampleRunsThroughDkl()
+        public void ExampleRunsThroughDkl()
         {
             var output = Run.Program(Run.Dkl, Path.Combine(Run.Root, "examples"), null, "functions.dkl", "-hide-log");
             Assert.Contains("<strings upper=\"HOLA\" pad=\"007\" md5=\"900150983cd24fb0d6963f7d28e17f72\" b64=\"aG9sYQ==\" />", output);

@@ -56,7 +56,7 @@ namespace Caltafen.Tests
         }
 
         [Fact]
-        public void J16_ExampleFetchesPostsAndMails()
+        public void ExampleFetchesPostsAndMails()
         {
             var info = new ProcessStartInfo(Run.Dkl) { WorkingDirectory = Path.Combine(Run.Root, "examples"), RedirectStandardOutput = true, UseShellExecute = false };
             info.ArgumentList.Add("webclient.dkl");
