@@ -63,12 +63,12 @@ namespace Caltafen
             if (ContextBlock.NameSpaceStack.Count < 1) throw new Exception("Solo puede usarse la sentencia 'alias' dentro de un bloque 'program', 'module' o 'codeblock'");
 
             string full = (element.Attributes["fullname"] ?? "").ToString().Trim();
-            string shor = (element.Attributes["shortname"] ?? "").ToString().Trim();
+            string shortName = (element.Attributes["shortname"] ?? "").ToString().Trim();
 
-            if (string.IsNullOrEmpty(full) || string.IsNullOrEmpty(shor)) throw new Exception("Debe definir el nombre completo y largo en una sentencia 'alias'");
+            if (string.IsNullOrEmpty(full) || string.IsNullOrEmpty(shortName)) throw new Exception("Debe definir el nombre completo y largo en una sentencia 'alias'");
             // A repeated short name overwrites the earlier alias in the same namespace instead of
             // failing.
-            ContextBlock.NameSpaceStack.Peek().alias[shor] = full;
+            ContextBlock.NameSpaceStack.Peek().alias[shortName] = full;
         }
 
         public static void sentence_MODULE(Element element, ContextBlock context)
@@ -213,7 +213,7 @@ namespace Caltafen
             {
                 // Without a target variable the call is evaluated only for its effects and the
                 // result is discarded.
-                DataItem res = context.Eval(exp);
+                context.Eval(exp);
             }
 
             context.pasteCodeForFunction = lastFuncChild;
@@ -294,7 +294,7 @@ namespace Caltafen
                 }
                 else
                 {
-                    DataItem res = context.Eval(exp);
+                    context.Eval(exp);
                 }
             }
         }
@@ -563,7 +563,7 @@ namespace Caltafen
                             int objReference = Convert.ToInt32(createVar.NumericValue);
                             context.ObjectsTable[formerObjId] = context.ObjectsTable[objReference];
                             context.ObjectsTable[objReference] = null;
-                            createVar.NumericValue = Convert.ToDecimal(formerObjId);
+                            createVar.NumericValue = formerObjId;
                             context.SetVariable(createVar.Name, createVar);
                             // si es la última, la elimina porque ya se copió a la otra posición
 
